@@ -7,8 +7,6 @@ using System.Windows.Media.Animation;
 using System.Data.SqlClient;
 using System.Data;
 using System.Windows.Input;
-using MapView___MeldaZa.FuncionesConexion;
-using MeldaZa;
 
 namespace MapView___MeldaZa
 {

@@ -132,6 +132,7 @@ namespace MapView___MeldaZa {
                 }
                 con = new SqlConnection();
                 con.ConnectionString = valor;
+                MisFunciones.CadenaConexion = valor;
             }
         }
 
