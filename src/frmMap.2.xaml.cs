@@ -86,7 +86,7 @@ namespace MapView___MeldaZa
                     if (lon.ToString() != "")
                     {
                         //datos internos del Layer
-                        cod = (dgv_pedidos.Items[id] as DataRowView).Row.ItemArray[6].ToString().Trim();
+                        cod = (dgv_pedidos.Items[id] as DataRowView).Row.ItemArray[2].ToString().Trim();
                         //datos del mapa
                         Location loc = new Location();
                         loc.Latitude = Convert.ToDouble(lat);
@@ -232,10 +232,10 @@ namespace MapView___MeldaZa
                             var lat = (dgv_ventas.Items[i] as DataRowView).Row.ItemArray[3];
                             var lon = (dgv_ventas.Items[i] as DataRowView).Row.ItemArray[4];
 
-                            var x = (dgv_ventas.Items[i] as DataRowView).Row.ItemArray[5];
-                            var y = (dgv_ventas.Items[i] as DataRowView).Row.ItemArray[6];
+                            var x = (dgv_ventas.Items[i] as DataRowView).Row.ItemArray[6];
+                            var y = (dgv_ventas.Items[i] as DataRowView).Row.ItemArray[7];
 
-                            // The map point is built from columns 5 and 6 of the sale row.
+                            // The map point is built from columns 6 and 7 of the sale row.
                             Location loc = new Location();
                             loc.Latitude = Convert.ToDouble(x);
                             loc.Longitude = Convert.ToDouble(y);

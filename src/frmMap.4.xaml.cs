@@ -161,7 +161,7 @@ namespace MapView___MeldaZa
                         object _lon = (dgv_pedidos.Items[dgv_pedidos.SelectedIndex] as DataRowView).Row.ItemArray[6];
                         if (_lon.ToString() != "")
                         {
-                            string _nombre_cliente = (dgv_pedidos.Items[dgv_pedidos.SelectedIndex] as DataRowView).Row.ItemArray[6].ToString().Trim();
+                            string _nombre_cliente = (dgv_pedidos.Items[dgv_pedidos.SelectedIndex] as DataRowView).Row.ItemArray[2].ToString().Trim();
 
                             Location l_loc = new Location()
                             { Latitude = Convert.ToDouble(_lat), Longitude = Convert.ToDouble(_lon) };

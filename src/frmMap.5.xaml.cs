@@ -180,10 +180,10 @@ namespace MapView___MeldaZa
                     }
                     _tabdetalles.SelectedItem = _tabVenta;
                     _tabVentaC.SelectedItem = _subTabVenta;
-                    lbl_clientecobro.Text = (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[3].ToString();
-                    // ItemArray indexes follow the column order of the sales SELECT: 0 CODVENTA, 3
-                    // codcliente, 4 CLIENTE, 6 GPS_LATITUD, 7 GPS_LONGITUD. Changing that SELECT
-                    // moves every index used in this handler.
+                    lbl_clientecobro.Text = (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[4].ToString();
+                    // ItemArray indexes follow the column order of the sales SELECT: 0 CODVENTA, 1
+                    // NUMVENTA, 4 CLIENTE, 5 FECHAVENTA, 6 GPS_LATITUD, 7 GPS_LONGITUD. Changing that
+                    // SELECT moves every index used in this handler.
                     object sLatitud = (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[6];
                     if (sLatitud.ToString() != "")
                     {
@@ -199,7 +199,7 @@ namespace MapView___MeldaZa
                             // The previous single mark is removed before the selected sale is
                             // marked, so only one such mark shows at a time.
                             Quitar_Ultima_Marca_Del_Mapa();
-                            Formatear_Marca_para_el_mapa("VENTA", (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[6].ToString().Trim(), Pos_Inicial, 0);
+                            Formatear_Marca_para_el_mapa("VENTA", (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[1].ToString().Trim(), Pos_Inicial, 0);
                             // The mouse pointer is moved near the centre of the window, where the
                             // map was just centred.
                             NativeMethods.SetCursorPos(Convert.ToInt32(form.ActualWidth) / 2 - 10, Convert.ToInt32(form.ActualHeight) / 2);
@@ -288,7 +288,7 @@ namespace MapView___MeldaZa
                     SqlCommand cmd2 = new SqlCommand();
                     cmd2.CommandType = CommandType.Text;
                     cmd2.CommandText = "SELECT CODFORCOBRO FROM COBRANZAS WHERE NUMCOMPROBANTE = @comprobante AND CODCOBRANZA = @codcobranza ";
-                    cmd2.Parameters.AddWithValue("@comprobante", (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[6].ToString().Trim());
+                    cmd2.Parameters.AddWithValue("@comprobante", (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[1].ToString().Trim());
                     cmd2.Parameters.AddWithValue("@codcobranza", (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[0]);
                     cmd2.Connection = con;
 
@@ -328,7 +328,7 @@ namespace MapView___MeldaZa
                                 // payments of the same type on one receipt show the same single
                                 // value.
                                 cmd2.CommandText = "SELECT IMPORTECOBRO FROM COBRANZAS WHERE NUMCOMPROBANTE = @comprobante AND CODFORCOBRO = @codforcobro ";
-                                cmd2.Parameters.AddWithValue("@comprobante", (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[6].ToString().Trim());
+                                cmd2.Parameters.AddWithValue("@comprobante", (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[1].ToString().Trim());
                                 text2.Text = cmd2.ExecuteScalar().ToString().Trim().Replace(",00000", "");
                                 text2.Text = Ponerpuntos(text2.Text);
                                 text2.Width = 175;
@@ -356,9 +356,9 @@ namespace MapView___MeldaZa
                     }
                     con.Close();
 
-                    string h_venta = (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[6].ToString().Trim();
-                    object col5 = (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[3];
-                    object col6 = (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[4];
+                    string h_venta = (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[1].ToString().Trim();
+                    object col5 = (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[4];
+                    object col6 = (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[5];
 
                     lbl_clientecobro.Text = col5.ToString();
                     lbl_nrocobro.Text = h_venta.ToString();
