@@ -277,6 +277,7 @@ namespace MapView___MeldaZa
             // Resetting the caption keeps the text toggle in step with road mode, whose next
             // aerial switch starts with labels.
             btn_texto_1.Content = "Texto ¡";
+            btn_texto_2.Content = "Texto ¡";
             btn_texto_2.IsEnabled = false;
         }
 
@@ -652,7 +653,7 @@ namespace MapView___MeldaZa
 
         private void BusquedaDeClientes()
         {
-            lbl_cancel_buscar.Visibility = Visibility.Hidden;
+            lbl_cancel_buscar.Visibility = Visibility.Visible;
 
             CargarClientes();
             DibujarMarcasEnElMapa();

@@ -199,7 +199,7 @@ namespace MapView___MeldaZa
                             // The previous single mark is removed before the selected sale is
                             // marked, so only one such mark shows at a time.
                             Quitar_Ultima_Marca_Del_Mapa();
-                            Formatear_Marca_para_el_mapa("VENTA", (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[1].ToString().Trim(), Pos_Inicial, 0);
+                            Formatear_Marca_para_el_mapa("SUPER_VENTA", (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[1].ToString().Trim(), Pos_Inicial, 0);
                             // The mouse pointer is moved near the centre of the window, where the
                             // map was just centred.
                             NativeMethods.SetCursorPos(Convert.ToInt32(form.ActualWidth) / 2 - 10, Convert.ToInt32(form.ActualHeight) / 2);

@@ -215,8 +215,8 @@ namespace MapView___MeldaZa
             {
                 txt_buscarcobradorC.Text = "";
                 sp_buscarcobradorC.Visibility = Visibility.Collapsed;
-                // Escape clears the search and returns focus to the sales collector field.
-                txt_vendedor_venta.Focus();
+                // Escape clears the search and returns focus to the collector field.
+                txt_cobradorC.Focus();
             }
         }
 
