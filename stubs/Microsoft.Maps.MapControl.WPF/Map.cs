@@ -5,6 +5,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 
 namespace Microsoft.Maps.MapControl.WPF
@@ -13,11 +14,15 @@ namespace Microsoft.Maps.MapControl.WPF
     {
         private Location _center = new Location();
         private double _zoomLevel = 1;
+        // The size given to the last ArrangeOverride: the children are arranged inside it,
+        // before ActualWidth and ActualHeight take the new size.
+        private Size _tamano;
 
         public Map()
         {
             Background = Brushes.LightSteelBlue;
             ClipToBounds = true;
+            Focusable = true;
         }
 
         public Location Center
@@ -40,8 +45,8 @@ namespace Microsoft.Maps.MapControl.WPF
         {
             double mundo = TamanoMundo();
             Point centro = PixelDelMundo(_center, mundo);
-            double x = centro.X + viewportPoint.X - ActualWidth / 2;
-            double y = centro.Y + viewportPoint.Y - ActualHeight / 2;
+            double x = centro.X + viewportPoint.X - _tamano.Width / 2;
+            double y = centro.Y + viewportPoint.Y - _tamano.Height / 2;
             double latitud = Math.Atan(Math.Sinh(Math.PI * (1 - 2 * y / mundo))) * 180 / Math.PI;
             return new Location(latitud, x / mundo * 360 - 180);
         }
@@ -51,7 +56,7 @@ namespace Microsoft.Maps.MapControl.WPF
             double mundo = TamanoMundo();
             Point centro = PixelDelMundo(_center, mundo);
             Point punto = PixelDelMundo(location, mundo);
-            return new Point(punto.X - centro.X + ActualWidth / 2, punto.Y - centro.Y + ActualHeight / 2);
+            return new Point(punto.X - centro.X + _tamano.Width / 2, punto.Y - centro.Y + _tamano.Height / 2);
         }
 
         private double TamanoMundo()
@@ -86,11 +91,20 @@ namespace Microsoft.Maps.MapControl.WPF
 
         protected override Size ArrangeOverride(Size finalSize)
         {
+            _tamano = finalSize;
             foreach (UIElement hijo in Children)
             {
                 hijo.Arrange(new Rect(finalSize));
             }
             return finalSize;
+        }
+
+        // A click on the map gives it the keyboard focus, so the window's keys reach the window
+        // while the user works on the map.
+        protected override void OnPreviewMouseDown(MouseButtonEventArgs e)
+        {
+            base.OnPreviewMouseDown(e);
+            Focus();
         }
     }
 }
