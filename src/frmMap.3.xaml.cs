@@ -566,7 +566,7 @@ namespace MapView___MeldaZa
             // The {@1}, {@2} and {@3} markers must each be replaced in both strings before
             // running, or the literal braces reach the server and the query fails; every branch
             // below removes or fills each one.
-            string cmd = "SELECT COUNT(CODCLIENTE) FROM CLIENTES WHERE GPS_LATITUD IS NOT NULL AND GPS_LONGITUD IS NOT NULL {@1} {@2} {@3} ";
+            string cmd = "SELECT COUNT(CODCLIENTE) FROM CLIENTES C JOIN RUBROCLIENTE RC ON RC.CODRUBROCLIENTE = C.CODRUBROCLIENTE WHERE GPS_LATITUD IS NOT NULL AND GPS_LONGITUD IS NOT NULL {@1} {@2} {@3} ";
             // The WHERE C.CODCLIENTE <> 0 clause lets every optional filter start with AND. ISNULL
             // turns missing coordinates into empty strings, which the selection handler tests to
             // skip centering the map.
