@@ -469,11 +469,10 @@ namespace MapView___MeldaZa
             }
             else if (e.Key == Key.Escape)
             {
-                // Escape here closes the sales-salesperson search, not the collector search that
-                // Enter uses.
-                txt_buscar_vendedor_venta.Text = "";
-                sp_buscar_vendedor_venta.Visibility = Visibility.Collapsed;
-                txt_vendedor_venta.Focus();
+                // Escape closes the collector search that Enter uses and returns to its field.
+                txt_buscarcobradorC.Text = "";
+                sp_buscarcobradorC.Visibility = Visibility.Collapsed;
+                txt_cobradorC.Focus();
             }
         }
 

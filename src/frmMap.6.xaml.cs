@@ -183,7 +183,7 @@ namespace MapView___MeldaZa
         {
             // An empty search text lists every collector. Otherwise the text is matched anywhere
             // in the number or the name.
-            if (txt_buscar_vendedor_notificacion_venta.Text.Trim() == "")
+            if (txt_buscarcobrador2C.Text.Trim() == "")
             {
                 SqlCommand cmd = new SqlCommand();
                 cmd.CommandType = CommandType.Text;
@@ -204,7 +204,7 @@ namespace MapView___MeldaZa
                         rdr.Close();
                         SqlDataAdapter da = new SqlDataAdapter(cmd);
                         da.Fill(dt_listado_personas);
-                        dgv_buscar_vendedor_notificacion_pedido.ItemsSource = dt_listado_personas.DefaultView;
+                        dgv_buscarcobradorC_notificacion.ItemsSource = dt_listado_personas.DefaultView;
                     }
                     else
                     {
@@ -224,7 +224,7 @@ namespace MapView___MeldaZa
                 SqlCommand cmd = new SqlCommand();
                 cmd.CommandType = CommandType.Text;
                 cmd.CommandText = "SELECT CODCOBRADOR, NUMCOBRADOR, DESCOBRADOR FROM COBRADOR where numcobrador like '%' + @texto + '%' or DESCOBRADOR like '%' + @texto + '%'";
-                cmd.Parameters.AddWithValue("@texto", txt_buscar_vendedor_notificacion_venta.Text.Trim());
+                cmd.Parameters.AddWithValue("@texto", txt_buscarcobrador2C.Text.Trim());
                 cmd.Connection = con;
 
                 if (con.State == ConnectionState.Closed)
@@ -240,7 +240,7 @@ namespace MapView___MeldaZa
                         rdr.Close();
                         SqlDataAdapter da = new SqlDataAdapter(cmd);
                         da.Fill(dt_listado_personas);
-                        dgv_buscar_vendedor_notificacion_pedido.ItemsSource = dt_listado_personas.DefaultView;
+                        dgv_buscarcobradorC_notificacion.ItemsSource = dt_listado_personas.DefaultView;
                     }
                     else
                     {
@@ -263,9 +263,9 @@ namespace MapView___MeldaZa
             }
             else if (e.Key == Key.Escape)//si esta en el textbox buscar y pulsa esc
             {
-                txt_buscar_vendedor_notificacion_venta.Text = "";
-                sp_buscar_vendedor_notificacion_venta.Visibility = Visibility.Hidden;
-                txt_vendedor_notificacion_venta.Focus();
+                txt_buscarcobrador2C.Text = "";
+                sp_buscarcobrador2C.Visibility = Visibility.Hidden;
+                txt_cobrador2C.Focus();
             }
         }
 

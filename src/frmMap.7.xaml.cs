@@ -366,7 +366,7 @@ namespace MapView___MeldaZa
             {
                 txt_buscarcobradorC.Text = "";
                 sp_buscarcobradorC.Visibility = Visibility.Collapsed;
-                txt_vendedor_venta.Focus();
+                txt_cobradorC.Focus();
             }
         }
 
