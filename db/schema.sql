@@ -4,8 +4,8 @@
 --   * a case-insensitive collation for the database (the SQL writes the same tables and
 --     columns in upper and lower case), for example:
 --         CREATE DATABASE MapView COLLATE Modern_Spanish_CI_AS;
---   * day/month/year dates for the login that Total.xml uses (dates are sent as text such as
---     '15/03/2021 23:59:59'): a Spanish default language, for example
+--   * day/month/year dates for the login that Total.xml uses (the order details send the day
+--     as text such as '15/03/2021'): a Spanish default language, for example
 --         ALTER LOGIN [DOMINIO\usuario] WITH DEFAULT_LANGUAGE = Spanish;
 --     or SET DATEFORMAT dmy on each session.
 --

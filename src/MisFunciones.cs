@@ -35,14 +35,15 @@ namespace MapView___MeldaZa
         }
 
         /// <summary>
-        /// Returns every row of the query in a DataTable.
+        /// Returns every row of the query in a DataTable, with the given parameters.
         /// </summary>
-        public static DataTable ExtraerTabla(string sql)
+        public static DataTable ExtraerTabla(string sql, params SqlParameter[] parametros)
         {
             DataTable tabla = new DataTable();
             using (SqlConnection conexion = new SqlConnection(CadenaConexion))
             using (SqlDataAdapter adaptador = new SqlDataAdapter(sql, conexion))
             {
+                adaptador.SelectCommand.Parameters.AddRange(parametros);
                 conexion.Open();
                 adaptador.Fill(tabla);
             }

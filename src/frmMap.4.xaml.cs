@@ -15,8 +15,8 @@ namespace MapView___MeldaZa
         private void CargarPedidos2()
         {
             string sqlCOUNT = "SELECT count(NUMPRESUPUESTO) FROM PRESUPUESTOVENTAS WHERE GPS_LATITUD IS NOT NULL AND GPS_LONGITUD IS NOT NULL @1 ";
-            string sqlDELTE = "SELECT P.CODCLIENTE, P.CODVENDEDOR, MAX(RTRIM(C.APELLIDO)) AS CLIENTE, MAX(RTRIM(V.DESVENDEDOR)) AS VENDEDOR, P.FECGRA as FECHA, P.GPS_LATITUD, P.GPS_LONGITUD FROM PRESUPUESTOVENTAS P JOIN CLIENTES C ON C.CODCLIENTE = P.CODCLIENTE JOIN VENDEDOR V ON V.CODVENDEDOR = P.CODVENDEDOR WHERE P.FECGRA >= '@F1' AND P.FECGRA <= '@F2' AND P.GPS_LATITUD IS NOT NULL AND P.GPS_LONGITUD IS NOT NULL @1 GROUP BY P.CODCLIENTE, P.CODVENDEDOR, P.FECGRA, P.GPS_LATITUD, P.GPS_LONGITUD ORDER BY P.FECGRA, P.CODCLIENTE, P.CODVENDEDOR ";
-            sqlDELTE = sqlDELTE.Replace("@F1", dt_desde_pedidos.SelectedDate.ToString()).Replace("@F2", dt_hasta_pedidos.SelectedDate.ToString().Replace("0:00:00", "23:59:59"));
+            string sqlDELTE = "SELECT P.CODCLIENTE, P.CODVENDEDOR, MAX(RTRIM(C.APELLIDO)) AS CLIENTE, MAX(RTRIM(V.DESVENDEDOR)) AS VENDEDOR, P.FECGRA as FECHA, P.GPS_LATITUD, P.GPS_LONGITUD FROM PRESUPUESTOVENTAS P JOIN CLIENTES C ON C.CODCLIENTE = P.CODCLIENTE JOIN VENDEDOR V ON V.CODVENDEDOR = P.CODVENDEDOR WHERE P.FECGRA >= @F1 AND P.FECGRA <= @F2 AND P.GPS_LATITUD IS NOT NULL AND P.GPS_LONGITUD IS NOT NULL @1 GROUP BY P.CODCLIENTE, P.CODVENDEDOR, P.FECGRA, P.GPS_LATITUD, P.GPS_LONGITUD ORDER BY P.FECGRA, P.CODCLIENTE, P.CODVENDEDOR ";
+            SqlParameter[] fechas = { new SqlParameter("@F1", (object)dt_desde_pedidos.SelectedDate?.Date ?? DBNull.Value), new SqlParameter("@F2", (object)dt_hasta_pedidos.SelectedDate?.Date.Add(new TimeSpan(23, 59, 59)) ?? DBNull.Value) };
             if (!_sw_filtro_vendedor_pedido)
             {
                 sqlCOUNT = sqlCOUNT.Replace("@1", "");
@@ -37,7 +37,7 @@ namespace MapView___MeldaZa
             }
             try
             {
-                dgv_pedidos.ItemsSource = MisFunciones.ExtraerTabla(sqlDELTE).DefaultView;
+                dgv_pedidos.ItemsSource = MisFunciones.ExtraerTabla(sqlDELTE, fechas).DefaultView;
             }
             catch (Exception e)
             {
@@ -50,8 +50,8 @@ namespace MapView___MeldaZa
         private void CargarVentas2()
         {
             string sqlCOUNT = "SELECT count(NUMVENTA) FROM VENTAS WHERE GPS_LATITUD IS NOT NULL AND GPS_LONGITUD IS NOT NULL @1 ";
-            string sqlDELTE = "SELECT P.CODCLIENTE, P.CODVENDEDOR, MAX(RTRIM(C.APELLIDO)) AS CLIENTE, MAX(RTRIM(V.DESVENDEDOR)) AS VENDEDOR, P.FECGRA as FECHAVENTA, P.GPS_LATITUD, P.GPS_LONGITUD FROM VENTAS P JOIN CLIENTES C ON C.CODCLIENTE = P.CODCLIENTE JOIN VENDEDOR V ON V.CODVENDEDOR = P.CODVENDEDOR WHERE P.FECGRA >= '@F1' AND P.FECGRA <= '@F2' AND P.GPS_LATITUD IS NOT NULL AND P.GPS_LONGITUD IS NOT NULL @1 GROUP BY P.CODCLIENTE, P.CODVENDEDOR, P.FECGRA, P.GPS_LATITUD, P.GPS_LONGITUD ORDER BY P.FECGRA, P.CODCLIENTE, P.CODVENDEDOR ";
-            sqlDELTE = sqlDELTE.Replace("@F1", dt_desde.SelectedDate.ToString()).Replace("@F2", dt_hasta.SelectedDate.ToString().Replace("0:00:00", "23:59:59"));
+            string sqlDELTE = "SELECT P.CODCLIENTE, P.CODVENDEDOR, MAX(RTRIM(C.APELLIDO)) AS CLIENTE, MAX(RTRIM(V.DESVENDEDOR)) AS VENDEDOR, P.FECGRA as FECHAVENTA, P.GPS_LATITUD, P.GPS_LONGITUD FROM VENTAS P JOIN CLIENTES C ON C.CODCLIENTE = P.CODCLIENTE JOIN VENDEDOR V ON V.CODVENDEDOR = P.CODVENDEDOR WHERE P.FECGRA >= @F1 AND P.FECGRA <= @F2 AND P.GPS_LATITUD IS NOT NULL AND P.GPS_LONGITUD IS NOT NULL @1 GROUP BY P.CODCLIENTE, P.CODVENDEDOR, P.FECGRA, P.GPS_LATITUD, P.GPS_LONGITUD ORDER BY P.FECGRA, P.CODCLIENTE, P.CODVENDEDOR ";
+            SqlParameter[] fechas = { new SqlParameter("@F1", (object)dt_desde.SelectedDate?.Date ?? DBNull.Value), new SqlParameter("@F2", (object)dt_hasta.SelectedDate?.Date.Add(new TimeSpan(23, 59, 59)) ?? DBNull.Value) };
             if (!_sw_filtro_vendedor_venta)
             {
                 sqlCOUNT = sqlCOUNT.Replace("@1", "");
@@ -72,7 +72,7 @@ namespace MapView___MeldaZa
             }
             try
             {
-                dgv_ventas.ItemsSource = MisFunciones.ExtraerTabla(sqlDELTE).DefaultView;
+                dgv_ventas.ItemsSource = MisFunciones.ExtraerTabla(sqlDELTE, fechas).DefaultView;
             }
             catch (Exception e)
             {
@@ -311,18 +311,20 @@ namespace MapView___MeldaZa
                 {
                     cmd_count.CommandText = "SELECT count(codnotificacion) FROM notificacionpresupuestoventa WHERE GPS_LATITUD IS NOT NULL AND GPS_LONGITUD IS NOT NULL ";
                     cmd_delete.CommandText = "SELECT N.codnotificacion as CODNOTIFICACION, V.numvendedor as CODVENDEDOR, CL.numcliente as CODCLIENTE, T.numtiponotificacion CODTIPONOTIFICACION, n.gps_latitud as GPS_LATITUD, n.gps_longitud as GPS_LONGITUD, n.fecgra as FECGRA FROM notificacionpresupuestoventa N JOIN tiponotificacion T ON N.codtiponotificacion = T.codtiponotificacion JOIN vendedor V ON N.codvendedor = V.codvendedor JOIN clientes CL ON N.codcliente = CL.codcliente " +
-                                                " WHERE n.FECGRA >= '@1' AND n.FECGRA <= '@2'";
+                                                " WHERE n.FECGRA >= @1 AND n.FECGRA <= @2";
                 }
                 else
                 {
                     cmd_count.CommandText = "SELECT count(N.codnotificacion) FROM notificacionpresupuestoventa N JOIN vendedor V ON N.codvendedor = V.codvendedor where V.numvendedor = @VENDEDOR and N.GPS_LATITUD IS NOT NULL AND N.GPS_LONGITUD IS NOT NULL ";
                     cmd_delete.CommandText = "SELECT N.codnotificacion as CODNOTIFICACION, V.numvendedor as CODVENDEDOR, CL.numcliente as CODCLIENTE, T.numtiponotificacion CODTIPONOTIFICACION, n.gps_latitud as GPS_LATITUD, n.gps_longitud as GPS_LONGITUD, n.fecgra as FECGRA FROM notificacionpresupuestoventa N JOIN tiponotificacion T ON N.codtiponotificacion = T.codtiponotificacion JOIN vendedor V ON N.codvendedor = V.codvendedor JOIN clientes CL ON N.codcliente = CL.codcliente" +
-                                                " where V.numvendedor = @VENDEDOR and n.FECGRA >= '@1' AND n.FECGRA <= '@2'";
+                                                " where V.numvendedor = @VENDEDOR and n.FECGRA >= @1 AND n.FECGRA <= @2";
                     cmd_count.Parameters.AddWithValue("@VENDEDOR", txt_vendedor_notificacion_pedido.Text.Trim());
                     cmd_delete.Parameters.AddWithValue("@VENDEDOR", txt_vendedor_notificacion_pedido.Text.Trim());
                 }
 
-                cmd_delete.CommandText = cmd_delete.CommandText.Replace("@1", dt_desdeNOTIP.SelectedDate.ToString()).Replace("@2", dt_hastaNOTIP.SelectedDate.ToString().Replace("0:00:00", "23:59:59"));
+                cmd_delete.Parameters.AddWithValue("@1", (object)dt_desdeNOTIP.SelectedDate?.Date ?? DBNull.Value);
+
+                cmd_delete.Parameters.AddWithValue("@2", (object)dt_hastaNOTIP.SelectedDate?.Date.Add(new TimeSpan(23, 59, 59)) ?? DBNull.Value);
 
                 if (con.State == ConnectionState.Closed)
                 {

@@ -103,7 +103,7 @@ namespace MapView___MeldaZa
                 if (!_sw_filtro_vendedor_venta)
                 {
                     cmd.CommandText = "SELECT count(NUMVENTA) FROM VENTAS WHERE GPS_LATITUD IS NOT NULL AND GPS_LONGITUD IS NOT NULL";
-                    cmd2.CommandText = "SELECT MAX(CB.CODVENTA) AS CODVENTA, CB.NUMVENTA as NUMVENTA, MAX(CB.CODVENDEDOR) AS CODVENDEDOR, max(cl.codcliente) as codcliente, max(RTRIM(LTRIM(CL.APELLIDO)) + ' ' + RTRIM(LTRIM(CL.NOMBRE))) AS CLIENTE, MAX(CB.FECGRA) AS FECHAVENTA, replace(SUBSTRING( MAX(CB.GPS_LATITUD),1,1) + '0' + SUBSTRING( MAX(CB.GPS_LATITUD),2,LEN( MAX(CB.GPS_LATITUD))),'.',',') AS GPS_LATITUD,  replace(SUBSTRING( MAX(CB.GPS_LONGITUD),1,1) + '0' + SUBSTRING( MAX(CB.GPS_LONGITUD),2,LEN( MAX(CB.GPS_LONGITUD))),'.',',') AS GPS_LONGITUD FROM VENTAS CB JOIN CLIENTES CL ON CB.CODCLIENTE = CL.CODCLIENTE WHERE CB.FECHAVENTA >= '@1' AND CB.FECHAVENTA <= '@2' AND CB.GPS_LATITUD IS NOT NULL AND CB.GPS_LONGITUD IS NOT NULL GROUP BY CB.codventa, CB.NUMVENTA, CL.NOMBRE, CL.APELLIDO, CB.FECGRA ORDER BY CB.FECGRA ";
+                    cmd2.CommandText = "SELECT MAX(CB.CODVENTA) AS CODVENTA, CB.NUMVENTA as NUMVENTA, MAX(CB.CODVENDEDOR) AS CODVENDEDOR, max(cl.codcliente) as codcliente, max(RTRIM(LTRIM(CL.APELLIDO)) + ' ' + RTRIM(LTRIM(CL.NOMBRE))) AS CLIENTE, MAX(CB.FECGRA) AS FECHAVENTA, replace(SUBSTRING( MAX(CB.GPS_LATITUD),1,1) + '0' + SUBSTRING( MAX(CB.GPS_LATITUD),2,LEN( MAX(CB.GPS_LATITUD))),'.',',') AS GPS_LATITUD,  replace(SUBSTRING( MAX(CB.GPS_LONGITUD),1,1) + '0' + SUBSTRING( MAX(CB.GPS_LONGITUD),2,LEN( MAX(CB.GPS_LONGITUD))),'.',',') AS GPS_LONGITUD FROM VENTAS CB JOIN CLIENTES CL ON CB.CODCLIENTE = CL.CODCLIENTE WHERE CB.FECHAVENTA >= @1 AND CB.FECHAVENTA <= @2 AND CB.GPS_LATITUD IS NOT NULL AND CB.GPS_LONGITUD IS NOT NULL GROUP BY CB.codventa, CB.NUMVENTA, CL.NOMBRE, CL.APELLIDO, CB.FECGRA ORDER BY CB.FECGRA ";
                 }
                 else
                 {
@@ -111,14 +111,13 @@ namespace MapView___MeldaZa
                     // The salesperson number is trimmed, the same way as in the description
                     // lookup.
                     cmd.Parameters.AddWithValue("@vendedor", txt_vendedor_venta.Text.Trim());
-                    cmd2.CommandText = "SELECT MAX(CB.CODVENTA) AS CODVENTA, CB.NUMVENTA as NUMVENTA, MAX(CB.CODVENDEDOR) AS CODVENDEDOR, max(cl.codcliente) as codcliente, max(RTRIM(LTRIM(CL.APELLIDO)) + ' ' + RTRIM(LTRIM(CL.NOMBRE))) AS CLIENTE, MAX(CB.FECGRA) AS FECHAVENTA, replace(SUBSTRING( MAX(CB.GPS_LATITUD),1,1) + '0' + SUBSTRING( MAX(CB.GPS_LATITUD),2,LEN( MAX(CB.GPS_LATITUD))),'.',',') AS GPS_LATITUD,  replace(SUBSTRING( MAX(CB.GPS_LONGITUD),1,1) + '0' + SUBSTRING( MAX(CB.GPS_LONGITUD),2,LEN( MAX(CB.GPS_LONGITUD))),'.',',') AS GPS_LONGITUD FROM VENTAS CB JOIN CLIENTES CL ON CB.CODCLIENTE = CL.CODCLIENTE WHERE CB.FECHAVENTA >= '@1' AND CB.FECHAVENTA <= '@2' AND CB.GPS_LATITUD IS NOT NULL AND CB.GPS_LONGITUD IS NOT NULL AND CB.CODVENDEDOR = (SELECT CODVENDEDOR FROM VENDEDOR WHERE NUMVENDEDOR = @vendedor) GROUP BY CB.codventa, CB.NUMVENTA, CL.NOMBRE, CL.APELLIDO, CB.FECGRA ORDER BY CB.FECGRA ";
+                    cmd2.CommandText = "SELECT MAX(CB.CODVENTA) AS CODVENTA, CB.NUMVENTA as NUMVENTA, MAX(CB.CODVENDEDOR) AS CODVENDEDOR, max(cl.codcliente) as codcliente, max(RTRIM(LTRIM(CL.APELLIDO)) + ' ' + RTRIM(LTRIM(CL.NOMBRE))) AS CLIENTE, MAX(CB.FECGRA) AS FECHAVENTA, replace(SUBSTRING( MAX(CB.GPS_LATITUD),1,1) + '0' + SUBSTRING( MAX(CB.GPS_LATITUD),2,LEN( MAX(CB.GPS_LATITUD))),'.',',') AS GPS_LATITUD,  replace(SUBSTRING( MAX(CB.GPS_LONGITUD),1,1) + '0' + SUBSTRING( MAX(CB.GPS_LONGITUD),2,LEN( MAX(CB.GPS_LONGITUD))),'.',',') AS GPS_LONGITUD FROM VENTAS CB JOIN CLIENTES CL ON CB.CODCLIENTE = CL.CODCLIENTE WHERE CB.FECHAVENTA >= @1 AND CB.FECHAVENTA <= @2 AND CB.GPS_LATITUD IS NOT NULL AND CB.GPS_LONGITUD IS NOT NULL AND CB.CODVENDEDOR = (SELECT CODVENDEDOR FROM VENDEDOR WHERE NUMVENDEDOR = @vendedor) GROUP BY CB.codventa, CB.NUMVENTA, CL.NOMBRE, CL.APELLIDO, CB.FECGRA ORDER BY CB.FECGRA ";
                     cmd2.Parameters.AddWithValue("@vendedor", txt_vendedor_venta.Text.Trim());
                 }
-                // The dates are pasted into the SQL text inside the quoted '@1' and '@2' markers,
-                // so they reach the server as strings in the current culture's format. A "hasta"
-                // date picked as midnight, such as "d/M/yyyy 0:00:00", becomes "d/M/yyyy
-                // 23:59:59", so sales from the whole last day are included.
-                cmd2.CommandText = cmd2.CommandText.Replace("@1", dt_desde.SelectedDate.ToString()).Replace("@2", dt_hasta.SelectedDate.ToString().Replace("0:00:00","23:59:59"));
+                // The dates go as parameters, whatever the culture's format. The "hasta" bound
+                // is that day at 23:59:59, so sales from the whole last day are included.
+                cmd2.Parameters.AddWithValue("@1", (object)dt_desde.SelectedDate?.Date ?? DBNull.Value);
+                cmd2.Parameters.AddWithValue("@2", (object)dt_hasta.SelectedDate?.Date.Add(new TimeSpan(23, 59, 59)) ?? DBNull.Value);
 
 
                 if (con.State == ConnectionState.Closed)
@@ -563,19 +562,20 @@ namespace MapView___MeldaZa
                     JOIN tiponotificacion T ON N.codtiponotificacion = T.codtiponotificacion 
                     JOIN vendedor V ON N.codvendedor = V.codvendedor 
                     JOIN clientes CL ON N.codcliente = CL.codcliente 
-                    WHERE n.FECGRA >= '@1' AND n.FECGRA <= '@2'";
+                    WHERE n.FECGRA >= @1 AND n.FECGRA <= @2";
                 }
                 else
                 {
                     cmd.CommandText = "SELECT count(N.codnotificacion) FROM notificacionventa N JOIN vendedor V ON N.codvendedor = V.codvendedor where V.numvendedor = @vendedor and N.GPS_LATITUD IS NOT NULL AND N.GPS_LONGITUD IS NOT NULL ";
                     cmd.Parameters.AddWithValue("@vendedor", txt_vendedor_notificacion_venta.Text.Trim());
-                    cmd2.CommandText = "SELECT N.codnotificacion as CODNOTIFICACION, V.numvendedor as CODVENDEDOR, CL.numcliente as CODCLIENTE, T.numtiponotificacion CODTIPONOTIFICACION, n.gps_latitud as GPS_LATITUD, n.gps_longitud as GPS_LONGITUD, n.fecgra as FECGRA FROM notificacionventa N JOIN tiponotificacion T ON N.codtiponotificacion = T.codtiponotificacion JOIN vendedor V ON N.codvendedor = V.codvendedor JOIN clientes CL ON N.codcliente = CL.codcliente where V.numvendedor = @vendedor and n.FECGRA >= '@1' AND n.FECGRA <= '@2'";
+                    cmd2.CommandText = "SELECT N.codnotificacion as CODNOTIFICACION, V.numvendedor as CODVENDEDOR, CL.numcliente as CODCLIENTE, T.numtiponotificacion CODTIPONOTIFICACION, n.gps_latitud as GPS_LATITUD, n.gps_longitud as GPS_LONGITUD, n.fecgra as FECGRA FROM notificacionventa N JOIN tiponotificacion T ON N.codtiponotificacion = T.codtiponotificacion JOIN vendedor V ON N.codvendedor = V.codvendedor JOIN clientes CL ON N.codcliente = CL.codcliente where V.numvendedor = @vendedor and n.FECGRA >= @1 AND n.FECGRA <= @2";
                     cmd2.Parameters.AddWithValue("@vendedor", txt_vendedor_notificacion_venta.Text.Trim());
                 }
 
-                // The same text substitution of dates as for sales is used, with the end day
-                // pushed to 23:59:59.
-                cmd2.CommandText = cmd2.CommandText.Replace("@1", dt_desdeNOTI.SelectedDate.ToString()).Replace("@2", dt_hastaNOTI.SelectedDate.ToString().Replace("0:00:00", "23:59:59"));
+                // The same date parameters as for sales are used, with the end day pushed to
+                // 23:59:59.
+                cmd2.Parameters.AddWithValue("@1", (object)dt_desdeNOTI.SelectedDate?.Date ?? DBNull.Value);
+                cmd2.Parameters.AddWithValue("@2", (object)dt_hastaNOTI.SelectedDate?.Date.Add(new TimeSpan(23, 59, 59)) ?? DBNull.Value);
 
 
                 if (con.State == ConnectionState.Closed)

@@ -455,7 +455,7 @@ namespace MapView___MeldaZa
                     // single value for the non-grouped columns. Column 3, named CODCLIENTE, holds
                     // the trimmed surname and is what the grid and header show as the client.
                     // Columns 7 and 8 carry latitude and longitude.
-                    cmd2.CommandText = "SELECT MAX(CB.CODCOBRANZA) AS CODCOBRANZA, MAX(CB.CODCOMPROBANTE) AS CODCOMPROBANTE, MAX(CB.CODCOBRADOR) AS CODCOBRADOR, RTRIM(LTRIM(CL.APELLIDO)) AS CODCLIENTE, MAX(CB.FECGRA) AS FECHACOBRO, RTRIM(LTRIM(T.DESFORCOBRO)) AS CODFORCOBRO, CB.NUMCOMPROBANTE, MAX(CB.GPS_LATITUD) AS GPS_LATITUD, MAX(CB.GPS_LONGITUD) AS GPS_LONGITUD FROM COBRANZAS CB JOIN CLIENTES CL ON CB.CODCLIENTE = CL.CODCLIENTE JOIN TIPOFORMACOBRO T ON CB.CODFORCOBRO = T.CODFORCOBRO WHERE CB.FECHACOBRO >= '@1' AND CB.FECHACOBRO <= '@2' AND CB.GPS_LATITUD IS NOT NULL AND CB.GPS_LONGITUD IS NOT NULL GROUP BY CB.codcobranza, CB.NUMCOMPROBANTE, CL.NOMBRE, CL.APELLIDO, T.DESFORCOBRO ";
+                    cmd2.CommandText = "SELECT MAX(CB.CODCOBRANZA) AS CODCOBRANZA, MAX(CB.CODCOMPROBANTE) AS CODCOMPROBANTE, MAX(CB.CODCOBRADOR) AS CODCOBRADOR, RTRIM(LTRIM(CL.APELLIDO)) AS CODCLIENTE, MAX(CB.FECGRA) AS FECHACOBRO, RTRIM(LTRIM(T.DESFORCOBRO)) AS CODFORCOBRO, CB.NUMCOMPROBANTE, MAX(CB.GPS_LATITUD) AS GPS_LATITUD, MAX(CB.GPS_LONGITUD) AS GPS_LONGITUD FROM COBRANZAS CB JOIN CLIENTES CL ON CB.CODCLIENTE = CL.CODCLIENTE JOIN TIPOFORMACOBRO T ON CB.CODFORCOBRO = T.CODFORCOBRO WHERE CB.FECHACOBRO >= @1 AND CB.FECHACOBRO <= @2 AND CB.GPS_LATITUD IS NOT NULL AND CB.GPS_LONGITUD IS NOT NULL GROUP BY CB.codcobranza, CB.NUMCOMPROBANTE, CL.NOMBRE, CL.APELLIDO, T.DESFORCOBRO ";
                 }
                 else
                 {
@@ -463,17 +463,15 @@ namespace MapView___MeldaZa
                     // holds the collector's number, not CODCOBRADOR.
                     cmd.CommandText = @"SELECT count(NUMCOMPROBANTE) FROM COBRANZAS WHERE GPS_LATITUD IS NOT NULL AND GPS_LONGITUD IS NOT NULL AND CODCOBRADOR = (SELECT CODCOBRADOR FROM COBRADOR WHERE NUMCOBRADOR = @numcobrador) ";
                     cmd.Parameters.AddWithValue("@numcobrador", txt_cobradorC.Text.Trim());
-                    cmd2.CommandText = "SELECT MAX(CB.CODCOBRANZA) AS CODCOBRANZA, MAX(CB.CODCOMPROBANTE) AS CODCOMPROBANTE, MAX(CB.CODCOBRADOR) AS CODCOBRADOR, RTRIM(LTRIM(CL.APELLIDO)) AS CODCLIENTE, MAX(CB.FECGRA) AS FECHACOBRO, RTRIM(LTRIM(T.DESFORCOBRO)) AS CODFORCOBRO, CB.NUMCOMPROBANTE, MAX(CB.GPS_LATITUD) AS GPS_LATITUD, MAX(CB.GPS_LONGITUD) AS GPS_LONGITUD FROM COBRANZAS CB JOIN CLIENTES CL ON CB.CODCLIENTE = CL.CODCLIENTE JOIN TIPOFORMACOBRO T ON CB.CODFORCOBRO = T.CODFORCOBRO WHERE CB.FECHACOBRO >= '@1' AND CB.FECHACOBRO <= '@2' AND CB.GPS_LATITUD IS NOT NULL AND CB.GPS_LONGITUD IS NOT NULL AND CB.CODCOBRADOR = (SELECT CODCOBRADOR FROM COBRADOR WHERE NUMCOBRADOR = @numcobrador) GROUP BY CB.codcobranza, CB.NUMCOMPROBANTE, CL.NOMBRE, CL.APELLIDO, T.DESFORCOBRO ";
+                    cmd2.CommandText = "SELECT MAX(CB.CODCOBRANZA) AS CODCOBRANZA, MAX(CB.CODCOMPROBANTE) AS CODCOMPROBANTE, MAX(CB.CODCOBRADOR) AS CODCOBRADOR, RTRIM(LTRIM(CL.APELLIDO)) AS CODCLIENTE, MAX(CB.FECGRA) AS FECHACOBRO, RTRIM(LTRIM(T.DESFORCOBRO)) AS CODFORCOBRO, CB.NUMCOMPROBANTE, MAX(CB.GPS_LATITUD) AS GPS_LATITUD, MAX(CB.GPS_LONGITUD) AS GPS_LONGITUD FROM COBRANZAS CB JOIN CLIENTES CL ON CB.CODCLIENTE = CL.CODCLIENTE JOIN TIPOFORMACOBRO T ON CB.CODFORCOBRO = T.CODFORCOBRO WHERE CB.FECHACOBRO >= @1 AND CB.FECHACOBRO <= @2 AND CB.GPS_LATITUD IS NOT NULL AND CB.GPS_LONGITUD IS NOT NULL AND CB.CODCOBRADOR = (SELECT CODCOBRADOR FROM COBRADOR WHERE NUMCOBRADOR = @numcobrador) GROUP BY CB.codcobranza, CB.NUMCOMPROBANTE, CL.NOMBRE, CL.APELLIDO, T.DESFORCOBRO ";
                     cmd2.Parameters.AddWithValue("@numcobrador", txt_cobradorC.Text.Trim());
                 }
 
-                // The date bounds are pasted into the SQL text instead of being sent as
-                // parameters, which is why '@1' and '@2' sit inside quotes. The end date's
-                // midnight time part is replaced with "23:59:59" so that payments made later on
-                // that day are still included. This only works when DateTime.ToString() writes
-                // midnight as "0:00:00". If the culture format writes it differently, the end
-                // bound stays at midnight.
-                cmd2.CommandText = cmd2.CommandText.Replace("@1", dt_desdeC.SelectedDate.ToString()).Replace("@2", dt_hastaC.SelectedDate.ToString().Replace("0:00:00", "23:59:59"));
+                // The date bounds are sent as parameters, taken from the date part of each
+                // picker. The end date gets the time 23:59:59 so that payments made later on that
+                // day are still included.
+                cmd2.Parameters.AddWithValue("@1", (object)dt_desdeC.SelectedDate?.Date ?? DBNull.Value);
+                cmd2.Parameters.AddWithValue("@2", (object)dt_hastaC.SelectedDate?.Date.Add(new TimeSpan(23, 59, 59)) ?? DBNull.Value);
 
                 if (con.State == ConnectionState.Closed)
                 {

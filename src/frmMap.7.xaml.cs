@@ -462,7 +462,7 @@ namespace MapView___MeldaZa
                     #region cobranzas todos
 
                     cmd.CommandText = "SELECT count(codnotificacion) FROM NOTIFICACIONCOBRANZA WHERE GPS_LATITUD IS NOT NULL AND GPS_LONGITUD IS NOT NULL ";
-                    cmd3.CommandText = "SELECT N.codnotificacion as CODNOTIFICACION, C.numcobrador as CODCOBRADOR, CL.numcliente as CODCLIENTE, T.numtiponotificacion CODTIPONOTIFICACION, n.gps_latitud as GPS_LATITUD, n.gps_longitud as GPS_LONGITUD, n.fecgra as FECGRA FROM NOTIFICACIONCOBRANZA N JOIN tiponotificacion T ON N.codtiponotificacion = T.codtiponotificacion JOIN cobrador C ON N.codcobrador = C.codcobrador JOIN clientes CL ON N.codcliente = CL.codcliente  WHERE n.FECGRA >= '@1' AND n.FECGRA <= '@2'";
+                    cmd3.CommandText = "SELECT N.codnotificacion as CODNOTIFICACION, C.numcobrador as CODCOBRADOR, CL.numcliente as CODCLIENTE, T.numtiponotificacion CODTIPONOTIFICACION, n.gps_latitud as GPS_LATITUD, n.gps_longitud as GPS_LONGITUD, n.fecgra as FECGRA FROM NOTIFICACIONCOBRANZA N JOIN tiponotificacion T ON N.codtiponotificacion = T.codtiponotificacion JOIN cobrador C ON N.codcobrador = C.codcobrador JOIN clientes CL ON N.codcliente = CL.codcliente  WHERE n.FECGRA >= @1 AND n.FECGRA <= @2";
 
                     #endregion
                 }
@@ -473,20 +473,17 @@ namespace MapView___MeldaZa
                     cmd.CommandText = "SELECT count(N.codnotificacion) FROM notificacioncobranza N JOIN cobrador C ON N.codcobrador = C.codcobrador where C.numcobrador = @cobrador and N.GPS_LATITUD IS NOT NULL AND N.GPS_LONGITUD IS NOT NULL ";
                     // Only the second pair is parameterised by collector number. Both commands get
                     // the same @cobrador value.
-                    cmd3.CommandText = "SELECT N.codnotificacion as CODNOTIFICACION, C.numcobrador as CODCOBRADOR, CL.numcliente as CODCLIENTE, T.numtiponotificacion CODTIPONOTIFICACION, n.gps_latitud as GPS_LATITUD, n.gps_longitud as GPS_LONGITUD, n.fecgra as FECGRA FROM notificacioncobranza N JOIN tiponotificacion T ON N.codtiponotificacion = T.codtiponotificacion JOIN cobrador C ON N.codcobrador = C.codcobrador JOIN clientes CL ON N.codcliente = CL.codcliente where C.numcobrador = @cobrador and n.FECGRA >= '@1' AND n.FECGRA <= '@2'";
+                    cmd3.CommandText = "SELECT N.codnotificacion as CODNOTIFICACION, C.numcobrador as CODCOBRADOR, CL.numcliente as CODCLIENTE, T.numtiponotificacion CODTIPONOTIFICACION, n.gps_latitud as GPS_LATITUD, n.gps_longitud as GPS_LONGITUD, n.fecgra as FECGRA FROM notificacioncobranza N JOIN tiponotificacion T ON N.codtiponotificacion = T.codtiponotificacion JOIN cobrador C ON N.codcobrador = C.codcobrador JOIN clientes CL ON N.codcliente = CL.codcliente where C.numcobrador = @cobrador and n.FECGRA >= @1 AND n.FECGRA <= @2";
                     cmd.Parameters.AddWithValue("@cobrador", txt_cobrador2C.Text.Trim());
                     cmd3.Parameters.AddWithValue("@cobrador", txt_cobrador2C.Text.Trim());
 
                     #endregion
                 }
 
-                // The dates go into the text as strings because '@1' and '@2' sit inside quotes,
-                // so they are literals and not parameters. Replace fills them from the pickers'
-                // ToString() in the current culture. For the upper bound, the "0:00:00" time is
-                // swapped for "23:59:59" so the whole day is included. For example, "15/03/2024
-                // 0:00:00" becomes "15/03/2024 23:59:59". The swap only applies when the time part
-                // prints exactly as "0:00:00".
-                cmd3.CommandText = cmd3.CommandText.Replace("@1", dt_desdeNOTIC.SelectedDate.ToString()).Replace("@2", dt_hastaNOTIC.SelectedDate.ToString().Replace("0:00:00", "23:59:59"));
+                // The dates go as parameters @1 and @2, from the date part of each picker. The
+                // upper bound is that day at 23:59:59, so the whole day is included.
+                cmd3.Parameters.AddWithValue("@1", (object)dt_desdeNOTIC.SelectedDate?.Date ?? DBNull.Value);
+                cmd3.Parameters.AddWithValue("@2", (object)dt_hastaNOTIC.SelectedDate?.Date.Add(new TimeSpan(23, 59, 59)) ?? DBNull.Value);
 
                 #endregion
 
