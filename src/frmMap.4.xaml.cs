@@ -323,7 +323,6 @@ namespace MapView___MeldaZa
                 }
 
                 cmd_delete.Parameters.AddWithValue("@1", (object)dt_desdeNOTIP.SelectedDate?.Date ?? DBNull.Value);
-
                 cmd_delete.Parameters.AddWithValue("@2", (object)dt_hastaNOTIP.SelectedDate?.Date.Add(new TimeSpan(23, 59, 59)) ?? DBNull.Value);
 
                 if (con.State == ConnectionState.Closed)
