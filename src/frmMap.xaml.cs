@@ -121,21 +121,20 @@ namespace MapView___MeldaZa
         private void Quitar_Ultima_Marca_Del_Mapa()
         {
             int cantidad_marcas = 0;
-            // With text shown, each client and order marker adds two layers, the icon and its
-            // label, so those counts are doubled.
+            // With text shown, each client, order and order notification marker adds two
+            // layers, the icon and its label, so those counts are doubled.
             if ((bool)chkMostrarTexto.IsChecked)//marcas o textos ?
             {
                 if ((bool)ch_clientes.IsChecked) { cantidad_marcas = cantidad_marcas + (Convert.ToInt32(lbl_cant_mar_clientes.Content) * 2); }
                 if ((bool)ch_pedidos.IsChecked) { cantidad_marcas = cantidad_marcas + (Convert.ToInt32(lbl_cant_mar_pedidos.Content) * 2); }
+                if ((bool)ch_notificacionespedidos.IsChecked) { cantidad_marcas = cantidad_marcas + (Convert.ToInt32(lbl_cant_mar_notif_pedidos.Content) * 2); }
             }
             else
             {
                 if ((bool)ch_clientes.IsChecked) { cantidad_marcas = cantidad_marcas + Convert.ToInt32(lbl_cant_mar_clientes.Content); }
                 if ((bool)ch_pedidos.IsChecked) { cantidad_marcas = cantidad_marcas + Convert.ToInt32(lbl_cant_mar_pedidos.Content); }
+                if ((bool)ch_notificacionespedidos.IsChecked) { cantidad_marcas = cantidad_marcas + Convert.ToInt32(lbl_cant_mar_notif_pedidos.Content); }
             }
-            // Order notifications are always counted as two layers here, whatever the text
-            // setting.
-            if ((bool)ch_notificacionespedidos.IsChecked) { cantidad_marcas = cantidad_marcas + (Convert.ToInt32(lbl_cant_mar_notif_pedidos.Content) * 2); }
             if ((bool)ch_ventas.IsChecked) { cantidad_marcas = cantidad_marcas + Convert.ToInt32(lbl_cant_mar_ventas.Content); }
             if ((bool)ch_notificacionesventas.IsChecked) { cantidad_marcas = cantidad_marcas + Convert.ToInt32(lbl_cant_mar_notif_ventas.Content); }
             if ((bool)ch_cobros.IsChecked) { cantidad_marcas = cantidad_marcas + Convert.ToInt32(lbl_cant_mar_cobros.Content); }
@@ -302,8 +301,9 @@ namespace MapView___MeldaZa
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show("Exception al dibujar las marcas en el mapa: " + ex, "Error", MessageBoxButton.OK);
             }
         }
 
