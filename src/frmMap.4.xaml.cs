@@ -42,6 +42,7 @@ namespace MapView___MeldaZa
             catch (Exception e)
             {
                 dgv_pedidos.ItemsSource = null;
+                MessageBox.Show("Exception al ejecutar consultas de la BD: " + e, "Error", MessageBoxButton.OK);
             }
             lbl_cant_mar_pedidos.Content = dgv_pedidos.Items.Count;
             lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss");
