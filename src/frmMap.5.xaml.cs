@@ -323,11 +323,11 @@ namespace MapView___MeldaZa
                                 text1.Width = 100;
                                 text1.Foreground = new SolidColorBrush(Colors.White);
                                 TextBlock text2 = new TextBlock();
-                                // The amount is looked up by receipt and payment type, so two
-                                // payments of the same type on one receipt show the same single
-                                // value.
-                                cmd2.CommandText = "SELECT IMPORTECOBRO FROM COBRANZAS WHERE NUMCOMPROBANTE = @comprobante AND CODFORCOBRO = @codforcobro ";
+                                // The amount is looked up by receipt, collection code and payment
+                                // type, the same rows that listed the payment types above.
+                                cmd2.CommandText = "SELECT IMPORTECOBRO FROM COBRANZAS WHERE NUMCOMPROBANTE = @comprobante AND CODCOBRANZA = @codcobranza AND CODFORCOBRO = @codforcobro ";
                                 cmd2.Parameters.AddWithValue("@comprobante", (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[1].ToString().Trim());
+                                cmd2.Parameters.AddWithValue("@codcobranza", (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[0]);
                                 text2.Text = cmd2.ExecuteScalar().ToString().Trim().Replace(",00000", "");
                                 text2.Text = Ponerpuntos(text2.Text);
                                 text2.Width = 175;

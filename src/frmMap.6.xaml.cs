@@ -661,7 +661,8 @@ namespace MapView___MeldaZa
                     }
                     catch (System.Exception excep)
                     {
-
+                        lbl_total_factura_cobro.Text = "";
+                        MessageBox.Show("Exception al consultar las facturas!!: " + Environment.NewLine + excep, "Error", MessageBoxButton.OK);
                     }
                     con.Close();
 
@@ -718,10 +719,9 @@ namespace MapView___MeldaZa
                                 tb1.Foreground = new SolidColorBrush(Colors.White);
 
                                 TextBlock tb2 = new TextBlock();
-                                // This lookup filters by receipt number and payment method, but
-                                // not by CODCOBRANZA. ExecuteScalar returns the first matching
-                                // row's amount.
-                                cmd3.CommandText = "SELECT IMPORTECOBRO FROM COBRANZAS WHERE NUMCOMPROBANTE = @numcomprobante AND CODFORCOBRO = @codforcobro ";
+                                // This lookup filters by receipt number, CODCOBRANZA and payment
+                                // method. ExecuteScalar returns the first matching row's amount.
+                                cmd3.CommandText = "SELECT IMPORTECOBRO FROM COBRANZAS WHERE NUMCOMPROBANTE = @numcomprobante AND CODCOBRANZA = @codcobranza AND CODFORCOBRO = @codforcobro ";
                                 tb2.Text = cmd3.ExecuteScalar().ToString().Trim().Replace(",00000", "");
                                 tb2.Text = Ponerpuntos(tb2.Text);
                                 tb2.Width = 175;
@@ -751,7 +751,8 @@ namespace MapView___MeldaZa
                     }
                     catch (System.Exception excep)
                     {
-
+                        lbl_total_formapago_cobro.Text = "";
+                        MessageBox.Show("Exception al consultar las formas de pago!!: " + Environment.NewLine + excep, "Error", MessageBoxButton.OK);
                     }
                     con.Close();
 
@@ -790,9 +791,9 @@ namespace MapView___MeldaZa
                     lbl_vueltocobro.Text = "Gs " + lbl_vueltocobro.Text;
                 }
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
-
+                MessageBox.Show("El mensaje de error:" + Environment.NewLine + ex.ToString(), "Error");
             }
         }
     }
