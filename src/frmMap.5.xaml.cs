@@ -210,10 +210,10 @@ namespace MapView___MeldaZa
                     sp_factura_cobro.Children.Clear();
                         SqlCommand cmd = new SqlCommand();
                         cmd.CommandType = CommandType.Text;
-                        cmd.CommandText = "SELECT V.NUMVENTA, F.CODNUMEROCUOTA, F.IMPORTE FROM FACTURAAFECTADA F JOIN VENTAS V ON V.CODVENTA = F.CODVENTA WHERE F.CODCOBRANZA = @codcobranza";
-                        // CODVENTA of the selected row is used as the collection code when
-                        // invoices and payments are looked up.
-                        cmd.Parameters.AddWithValue("@codcobranza", (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[0]);
+                        cmd.CommandText = "SELECT V.NUMVENTA, F.CODNUMEROCUOTA, F.IMPORTE FROM FACTURAAFECTADA F JOIN VENTAS V ON V.CODVENTA = F.CODVENTA WHERE F.CODVENTA = @codventa";
+                        // The invoices are those of the selected sale, by its CODVENTA. The
+                        // payments below still use CODVENTA as the collection code.
+                        cmd.Parameters.AddWithValue("@codventa", (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[0]);
                         cmd.Connection = con;
 
                         if (con.State == ConnectionState.Closed)
