@@ -187,11 +187,13 @@ namespace MapView___MeldaZa
 
         private void Trae_Detalles_de_Pedido()
         {
-            string sql = " select P.CODIGOBARRA ,P.DESPRODUCTO, PVD.CANTIDAD, PVD.PRECIOVENTANETO from PRESUPUESTOVENTASDETALLE PVD join PRODUCTOS P on PVD.CODPRODUCTO = P.CODPRODUCTO where PVD.CODPRESUPUESTO = @COD";
-            sql = sql.Replace("@COD", (dgv_pedidos.Items[dgv_pedidos.SelectedIndex] as DataRowView).Row.ItemArray[0].ToString());
+            // The grid row has no order code: the order is found by its customer (0), seller (1)
+            // and FECGRA (4), the columns the orders list groups by.
+            string sql = " select P.CODIGOBARRA ,P.DESPRODUCTO, PVD.CANTIDAD, PVD.PRECIOVENTANETO from PRESUPUESTOVENTASDETALLE PVD join PRODUCTOS P on PVD.CODPRODUCTO = P.CODPRODUCTO where PVD.CODPRESUPUESTO IN (SELECT CODPRESUPUESTO FROM PRESUPUESTOVENTAS WHERE CODCLIENTE = @CODCLI AND CODVENDEDOR = @CODVEN AND FECGRA = @FECGRA)";
+            DataRow fila = (dgv_pedidos.Items[dgv_pedidos.SelectedIndex] as DataRowView).Row;
             try
             {
-                dgv_historial.ItemsSource = MisFunciones.ExtraerTabla(sql).DefaultView;
+                dgv_historial.ItemsSource = MisFunciones.ExtraerTabla(sql, new SqlParameter("@CODCLI", fila[0]), new SqlParameter("@CODVEN", fila[1]), new SqlParameter("@FECGRA", fila[4])).DefaultView;
             }
             catch (Exception err)
             {
