@@ -378,8 +378,7 @@ namespace MapView___MeldaZa
             DibujarMarcasEnElMapa();
 
 
-            // hh is the 12-hour clock with no AM/PM marker, so 14:05 shows as 02:05.
-            lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss");
+            lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
         }
 
         private void CheckBox_SIONO(object sender, RoutedEventArgs e)
@@ -474,7 +473,7 @@ namespace MapView___MeldaZa
                 // Open itself skips it and lands in the outer catch.
                 con.Close();
                 lbl_cant_reg.Content = dgv_clientes.Items.Count;
-                lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss");
+                lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
             }
 
             catch (Exception ex)
@@ -548,7 +547,7 @@ namespace MapView___MeldaZa
 
                 con.Close();
                 lbl_cant_reg.Content = dgv_clientes.Items.Count;
-                lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss");
+                lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
             }
 
             catch (Exception ex)
@@ -636,7 +635,7 @@ namespace MapView___MeldaZa
             // The row count comes from the grid, so after a failed load it reads 0 rather than the
             // stale count.
             lbl_cant_reg.Content = dgv_clientes.Items.Count;
-            lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss");
+            lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
         }
 
         private void txt_vendedorC_TextChanged(object sender, TextChangedEventArgs e)

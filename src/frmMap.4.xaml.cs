@@ -45,7 +45,7 @@ namespace MapView___MeldaZa
                 MessageBox.Show("Exception al ejecutar consultas de la BD: " + e, "Error", MessageBoxButton.OK);
             }
             lbl_cant_mar_pedidos.Content = dgv_pedidos.Items.Count;
-            lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss");
+            lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
         }
 
         private void CargarVentas2()
@@ -80,7 +80,7 @@ namespace MapView___MeldaZa
                 dgv_ventas.ItemsSource = null;
             }
             lbl_cant_mar_ventas.Content = dgv_ventas.Items.Count;
-            lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss");
+            lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
         }
 
         private void TrazarLinea(DataGrid _dgv, int _lat, int _long)
@@ -357,7 +357,7 @@ namespace MapView___MeldaZa
                 { MessageBox.Show("Exception al ejecutar consultas de la BD: " + err, "Error", MessageBoxButton.OK); }
                 con.Close();
                 lbl_cant_mar_notif_pedidos.Content = dgv_notificaciones_pedidos.Items.Count;
-                lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss");
+                lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
             }
             catch (Exception)
             {

@@ -154,8 +154,7 @@ namespace MapView___MeldaZa
                 // grid's row count, which is 0 when ItemsSource is null.
                 con.Close();
                 lbl_cant_mar_ventas.Content = dgv_ventas.Items.Count;
-                // "hh" is a 12-hour clock with no AM/PM mark.
-                lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss");
+                lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
             }
             catch (Exception)
             {
@@ -618,7 +617,7 @@ namespace MapView___MeldaZa
                 // The marks label shows the grid rows, while lbl_cant_mar_3 holds the undated
                 // count.
                 lbl_cant_mar_notif_ventas.Content = dgv_notificaciones.Items.Count;
-                lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss");
+                lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
             }
             catch (Exception)
             {

@@ -515,7 +515,7 @@ namespace MapView___MeldaZa
                 con.Close();
 
                 lbl_cant_mar_cobros.Content = dgv_cobros.Items.Count;
-                lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss");
+                lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
             }
             catch (System.Exception)
             {

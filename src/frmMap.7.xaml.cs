@@ -533,8 +533,7 @@ namespace MapView___MeldaZa
                 // The count shown is the rows in the grid, which means the notices inside the date
                 // range.
                 lbl_cant_mar_notif_cobros.Content = dgv_notificacionesC.Items.Count;
-                // hh is the 12-hour clock with no AM/PM marker, so 14:05 is shown as 02:05:00.
-                lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss");
+                lbl_ultima_act.Text = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
                 #endregion
 
             }
