@@ -97,7 +97,8 @@ namespace MapView___MeldaZa
                         myMap.ZoomLevel = 20;
 
                         //Movemos el CURSOR al centro del mapa
-                        NativeMethods.SetCursorPos(Convert.ToInt32(form.ActualWidth) / 2 - 10, Convert.ToInt32(form.ActualHeight) / 2);
+                        Point centro = myMap.PointToScreen(new Point(myMap.ActualWidth / 2 - 10, myMap.ActualHeight / 2));
+                        NativeMethods.SetCursorPos(Convert.ToInt32(centro.X), Convert.ToInt32(centro.Y));
 
                         //LIMPIAMOS LAS ULTIMAS MARCAS
                         Quitar_Ultima_Marca_Del_Mapa();

@@ -700,9 +700,10 @@ namespace MapView___MeldaZa
                             Quitar_Ultima_Marca_Del_Mapa();
                             Formatear_Marca_para_el_mapa("SUPER_CLIENTE", nomb.ToString(), _locacion, 0);
                             
-                            // The pointer is moved near the window centre, where the map was just
-                            // centred, which is where the new mark sits.
-                            frmMap.NativeMethods.SetCursorPos(Convert.ToInt32(form.ActualWidth) / 2 - 10, Convert.ToInt32(form.ActualHeight) / 2);
+                            // The pointer is moved to the map's centre on the screen, where the
+                            // map was just centred, which is where the new mark sits.
+                            Point centro = myMap.PointToScreen(new Point(myMap.ActualWidth / 2 - 10, myMap.ActualHeight / 2));
+                            frmMap.NativeMethods.SetCursorPos(Convert.ToInt32(centro.X), Convert.ToInt32(centro.Y));
                             
                         }
                     }

@@ -198,9 +198,10 @@ namespace MapView___MeldaZa
                             // marked, so only one such mark shows at a time.
                             Quitar_Ultima_Marca_Del_Mapa();
                             Formatear_Marca_para_el_mapa("SUPER_VENTA", (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[1].ToString().Trim(), Pos_Inicial, 0);
-                            // The mouse pointer is moved near the centre of the window, where the
-                            // map was just centred.
-                            NativeMethods.SetCursorPos(Convert.ToInt32(form.ActualWidth) / 2 - 10, Convert.ToInt32(form.ActualHeight) / 2);
+                            // The mouse pointer is moved near the map's centre on the screen,
+                            // where the map was just centred.
+                            Point centro = myMap.PointToScreen(new Point(myMap.ActualWidth / 2 - 10, myMap.ActualHeight / 2));
+                            NativeMethods.SetCursorPos(Convert.ToInt32(centro.X), Convert.ToInt32(centro.Y));
                         }
                     }
                     int total_factura = 0;

@@ -63,10 +63,11 @@ namespace MapView___MeldaZa
                             // code becomes its label.
                             Formatear_Marca_para_el_mapa("SUPER_NOTIF_VENTA", codnotif, newLocation, 0);
 
-                            // This moves the mouse pointer near the middle of the window, where
-                            // the map has just been centred on the marker. The -10 shifts it
-                            // slightly left.
-                            NativeMethods.SetCursorPos(Convert.ToInt32(this.form.ActualWidth) / 2 - 10, Convert.ToInt32(this.form.ActualHeight) / 2);
+                            // This moves the mouse pointer near the middle of the map on the
+                            // screen, where the map has just been centred on the marker. The -10
+                            // shifts it slightly left.
+                            Point centro = myMap.PointToScreen(new Point(myMap.ActualWidth / 2 - 10, myMap.ActualHeight / 2));
+                            NativeMethods.SetCursorPos(Convert.ToInt32(centro.X), Convert.ToInt32(centro.Y));
                         }
                     }
 
@@ -566,7 +567,8 @@ namespace MapView___MeldaZa
 
                             // Same pointer placement as for notices, so the pointer lands on the
                             // newly centred payment marker.
-                            NativeMethods.SetCursorPos(Convert.ToInt32(this.form.ActualWidth) / 2 - 10, Convert.ToInt32(this.form.ActualHeight) / 2);
+                            Point centro = myMap.PointToScreen(new Point(myMap.ActualWidth / 2 - 10, myMap.ActualHeight / 2));
+                            NativeMethods.SetCursorPos(Convert.ToInt32(centro.X), Convert.ToInt32(centro.Y));
                         }
                     }
 

@@ -593,9 +593,10 @@ namespace MapView___MeldaZa
                             Quitar_Ultima_Marca_Del_Mapa();
                             Formatear_Marca_para_el_mapa("SUPER_NOTIF_COBRO", _coddetalle, l, 0);
 
-                            // This moves the pointer to half the window width minus 10 and half
-                            // its height. A 1280x800 window gives (630, 400).
-                            NativeMethods.SetCursorPos(Convert.ToInt32(form.ActualWidth) / 2 - 10, Convert.ToInt32(form.ActualHeight) / 2);
+                            // This moves the pointer to half the map's width minus 10 and half
+                            // its height, converted to screen pixels.
+                            Point centro = myMap.PointToScreen(new Point(myMap.ActualWidth / 2 - 10, myMap.ActualHeight / 2));
+                            NativeMethods.SetCursorPos(Convert.ToInt32(centro.X), Convert.ToInt32(centro.Y));
                         }
                     }
 
@@ -838,9 +839,9 @@ namespace MapView___MeldaZa
                             Quitar_Ultima_Marca_Del_Mapa();
                             Formatear_Marca_para_el_mapa("SUPER_NOTIF_COBRO", _coddetalle, l, 0);
 
-                            // The pointer lands near the window centre. For example, 1024x768
-                            // gives (502, 384).
-                            NativeMethods.SetCursorPos(Convert.ToInt32(form.ActualWidth) / 2 - 10, Convert.ToInt32(form.ActualHeight) / 2);
+                            // The pointer lands near the map's centre on the screen.
+                            Point centro = myMap.PointToScreen(new Point(myMap.ActualWidth / 2 - 10, myMap.ActualHeight / 2));
+                            NativeMethods.SetCursorPos(Convert.ToInt32(centro.X), Convert.ToInt32(centro.Y));
                         }
                     }
 
