@@ -859,6 +859,8 @@ namespace MapView___MeldaZa
                 catch (Exception)
                 {
                     lbl_desvendedor_pedido.Content = "";
+                    CargarPedidos();
+                    DibujarMarcasEnElMapa();
                 }
             }
 

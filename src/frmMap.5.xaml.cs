@@ -27,8 +27,8 @@ namespace MapView___MeldaZa
             }
             else  
             {
-                // The flag is set before the description lookup. If that lookup throws, the filter
-                // stays on but no reload happens.
+                // The flag is set before the description lookup. If that lookup throws, the
+                // notices are still reloaded with the filter on.
                 _sw_filtro_vendedor_notificacion_pedido = true;
                 try
                 {
@@ -40,6 +40,8 @@ namespace MapView___MeldaZa
                 {
 
                     lbl_desvendedor_notificacion_pedido2P.Content = "";
+                    CargarNotificacionesPedidos();
+                    DibujarMarcasEnElMapa();
                 }
                 
             }
@@ -418,8 +420,8 @@ namespace MapView___MeldaZa
             }
             else
             {
-                // As with notices, the flag is on before the lookup, so a failed lookup leaves the
-                // filter set but does not reload.
+                // As with notices, the flag is on before the lookup, and a failed lookup still
+                // reloads with the filter set.
                 _sw_filtro_vendedor_venta = true;
                 try
                 {
@@ -432,6 +434,8 @@ namespace MapView___MeldaZa
                 {
                     
                     lbl_desvendedor_venta.Content = "";
+                    CargarVentas();
+                    DibujarMarcasEnElMapa();
                 }
             }
         }

@@ -143,8 +143,8 @@ namespace MapView___MeldaZa
             }
             else
             {
-                // The filter flag is set before the lookup. If the lookup throws, only the label
-                // is cleared, and the list and map are not reloaded.
+                // The filter flag is set before the lookup. If the lookup throws, the label is
+                // cleared and the list and map are still reloaded with the filter.
                 _sw_filtro_vendedor_notificacion_venta = true;
                 try
                 {
@@ -155,6 +155,8 @@ namespace MapView___MeldaZa
                 catch (System.Exception)
                 {
                     lbl_desvendedor_notificacion_venta.Content = "";
+                    CargarNotificacionesVentas();
+                    DibujarMarcasEnElMapa();
                 }
             }
         }
@@ -384,9 +386,11 @@ namespace MapView___MeldaZa
                 }
                 catch (System.Exception)
                 {
-                    // A failed collector lookup leaves the previous payment list and markers in
-                    // place.
+                    // A failed collector lookup blanks the name, and the payments are still
+                    // reloaded with the filter.
                     lbl_descobrador_cobro.Content = "";
+                    CargarCobros();
+                    DibujarMarcasEnElMapa();
                 }
             }
         }

@@ -297,7 +297,7 @@ namespace MapView___MeldaZa
                 try
                 {
                     // The name lookup runs before the reload. If the lookup throws, the label is
-                    // blanked and the map is not reloaded.
+                    // blanked and the notices and map are reloaded all the same.
                     lbl_descobrador_notificacion_cobro.Content = ConsultarDescobrador(txt_cobrador2C.Text);
 
                     CargarNotificacionesCobros();
@@ -306,6 +306,8 @@ namespace MapView___MeldaZa
                 catch (Exception ex)
                 {
                     lbl_descobrador_notificacion_cobro.Content = "";
+                    CargarNotificacionesCobros();
+                    DibujarMarcasEnElMapa();
                 }
                 #endregion
 
