@@ -97,8 +97,7 @@ namespace MapView___MeldaZa
                         myMap.ZoomLevel = 20;
 
                         //Movemos el CURSOR al centro del mapa
-                        Point centro = myMap.PointToScreen(new Point(myMap.ActualWidth / 2 - 10, myMap.ActualHeight / 2));
-                        NativeMethods.SetCursorPos(Convert.ToInt32(centro.X), Convert.ToInt32(centro.Y));
+                        MoverCursorAlCentroDelMapa();
 
                         //LIMPIAMOS LAS ULTIMAS MARCAS
                         Quitar_Ultima_Marca_Del_Mapa();

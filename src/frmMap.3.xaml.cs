@@ -702,8 +702,7 @@ namespace MapView___MeldaZa
                             
                             // The pointer is moved to the map's centre on the screen, where the
                             // map was just centred, which is where the new mark sits.
-                            Point centro = myMap.PointToScreen(new Point(myMap.ActualWidth / 2 - 10, myMap.ActualHeight / 2));
-                            frmMap.NativeMethods.SetCursorPos(Convert.ToInt32(centro.X), Convert.ToInt32(centro.Y));
+                            MoverCursorAlCentroDelMapa();
                             
                         }
                     }

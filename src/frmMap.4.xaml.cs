@@ -168,8 +168,7 @@ namespace MapView___MeldaZa
                             { Latitude = Convert.ToDouble(_lat), Longitude = Convert.ToDouble(_lon) };
                             myMap.Center = l_loc;
                             myMap.ZoomLevel = 20;
-                            Point centro = myMap.PointToScreen(new Point(myMap.ActualWidth / 2 - 10, myMap.ActualHeight / 2));
-                            NativeMethods.SetCursorPos(Convert.ToInt32(centro.X), Convert.ToInt32(centro.Y));
+                            MoverCursorAlCentroDelMapa();
 
                             Quitar_Ultima_Marca_Del_Mapa();
                             Formatear_Marca_para_el_mapa("SUPER_PEDIDO", _nombre_cliente, l_loc, 0);
@@ -395,8 +394,7 @@ namespace MapView___MeldaZa
                             Quitar_Ultima_Marca_Del_Mapa();
                             Formatear_Marca_para_el_mapa("SUPER_NOTIF_PEDIDO", _cod, l_loc, 0);
                             
-                            Point centro = myMap.PointToScreen(new Point(myMap.ActualWidth / 2 - 10, myMap.ActualHeight / 2));
-                            NativeMethods.SetCursorPos(Convert.ToInt32(centro.X), Convert.ToInt32(centro.Y));
+                            MoverCursorAlCentroDelMapa();
                         }
                     }
 

@@ -202,8 +202,7 @@ namespace MapView___MeldaZa
                             Formatear_Marca_para_el_mapa("SUPER_VENTA", (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[1].ToString().Trim(), Pos_Inicial, 0);
                             // The mouse pointer is moved near the map's centre on the screen,
                             // where the map was just centred.
-                            Point centro = myMap.PointToScreen(new Point(myMap.ActualWidth / 2 - 10, myMap.ActualHeight / 2));
-                            NativeMethods.SetCursorPos(Convert.ToInt32(centro.X), Convert.ToInt32(centro.Y));
+                            MoverCursorAlCentroDelMapa();
                         }
                     }
                     int total_factura = 0;

@@ -66,8 +66,7 @@ namespace MapView___MeldaZa
                             // This moves the mouse pointer near the middle of the map on the
                             // screen, where the map has just been centred on the marker. The -10
                             // shifts it slightly left.
-                            Point centro = myMap.PointToScreen(new Point(myMap.ActualWidth / 2 - 10, myMap.ActualHeight / 2));
-                            NativeMethods.SetCursorPos(Convert.ToInt32(centro.X), Convert.ToInt32(centro.Y));
+                            MoverCursorAlCentroDelMapa();
                         }
                     }
 
@@ -571,8 +570,7 @@ namespace MapView___MeldaZa
 
                             // Same pointer placement as for notices, so the pointer lands on the
                             // newly centred payment marker.
-                            Point centro = myMap.PointToScreen(new Point(myMap.ActualWidth / 2 - 10, myMap.ActualHeight / 2));
-                            NativeMethods.SetCursorPos(Convert.ToInt32(centro.X), Convert.ToInt32(centro.Y));
+                            MoverCursorAlCentroDelMapa();
                         }
                     }
 

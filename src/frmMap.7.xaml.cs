@@ -597,8 +597,7 @@ namespace MapView___MeldaZa
 
                             // This moves the pointer to half the map's width minus 10 and half
                             // its height, converted to screen pixels.
-                            Point centro = myMap.PointToScreen(new Point(myMap.ActualWidth / 2 - 10, myMap.ActualHeight / 2));
-                            NativeMethods.SetCursorPos(Convert.ToInt32(centro.X), Convert.ToInt32(centro.Y));
+                            MoverCursorAlCentroDelMapa();
                         }
                     }
 
@@ -842,8 +841,7 @@ namespace MapView___MeldaZa
                             Formatear_Marca_para_el_mapa("SUPER_NOTIF_COBRO", _coddetalle, l, 0);
 
                             // The pointer lands near the map's centre on the screen.
-                            Point centro = myMap.PointToScreen(new Point(myMap.ActualWidth / 2 - 10, myMap.ActualHeight / 2));
-                            NativeMethods.SetCursorPos(Convert.ToInt32(centro.X), Convert.ToInt32(centro.Y));
+                            MoverCursorAlCentroDelMapa();
                         }
                     }
 
