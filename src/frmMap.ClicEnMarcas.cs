@@ -229,16 +229,13 @@ namespace MapView___MeldaZa
                         if (cod.ToString().Trim() == c.ToolTip.ToString())
                         {
                             idv = (dgv_ventas.Items[i] as DataRowView).Row.ItemArray[0].ToString();
-                            var lat = (dgv_ventas.Items[i] as DataRowView).Row.ItemArray[3];
-                            var lon = (dgv_ventas.Items[i] as DataRowView).Row.ItemArray[4];
-
-                            var x = (dgv_ventas.Items[i] as DataRowView).Row.ItemArray[6];
-                            var y = (dgv_ventas.Items[i] as DataRowView).Row.ItemArray[7];
+                            var lat = (dgv_ventas.Items[i] as DataRowView).Row.ItemArray[6];
+                            var lon = (dgv_ventas.Items[i] as DataRowView).Row.ItemArray[7];
 
                             // The map point is built from columns 6 and 7 of the sale row.
                             Location loc = new Location();
-                            loc.Latitude = Convert.ToDouble(x);
-                            loc.Longitude = Convert.ToDouble(y);
+                            loc.Latitude = Convert.ToDouble(lat);
+                            loc.Longitude = Convert.ToDouble(lon);
 
                             Quitar_Ultima_Marca_Del_Mapa();
                             Formatear_Marca_para_el_mapa("SUPER_VENTA", cod, loc, 0);
@@ -353,20 +350,20 @@ namespace MapView___MeldaZa
                         if (numfac.ToString().Trim() == c.ToolTip.ToString())
                         {
                             cods = (dgv_cobros.Items[i] as DataRowView).Row.ItemArray[0].ToString();
-                            var fecha = (dgv_cobros.Items[i] as DataRowView).Row.ItemArray[3];
-                            var fecha2 = (dgv_cobros.Items[i] as DataRowView).Row.ItemArray[4];
+                            var cliente = (dgv_cobros.Items[i] as DataRowView).Row.ItemArray[3];
+                            var fecha = (dgv_cobros.Items[i] as DataRowView).Row.ItemArray[4];
                             // Column 3 goes to the client label and column 4 to the date label.
-                            lbl_clientecobro.Text = fecha.ToString();
+                            lbl_clientecobro.Text = cliente.ToString();
                             lbl_nrocobro.Text = numfac.ToString();
-                            lbl_fechacobro.Text = fecha2.ToString();
-                            lbl_clientecobro.Text = fecha.ToString();
+                            lbl_fechacobro.Text = fecha.ToString();
+                            lbl_clientecobro.Text = cliente.ToString();
 
-                            var x = (dgv_cobros.Items[i] as DataRowView).Row.ItemArray[7];
-                            var y = (dgv_cobros.Items[i] as DataRowView).Row.ItemArray[8];
+                            var lat = (dgv_cobros.Items[i] as DataRowView).Row.ItemArray[7];
+                            var lon = (dgv_cobros.Items[i] as DataRowView).Row.ItemArray[8];
 
                             Location loc = new Location();
-                            loc.Latitude = Convert.ToDouble(x);
-                            loc.Longitude = Convert.ToDouble(y);
+                            loc.Latitude = Convert.ToDouble(lat);
+                            loc.Longitude = Convert.ToDouble(lon);
 
 
                             Quitar_Ultima_Marca_Del_Mapa();

@@ -485,7 +485,7 @@ namespace MapView___MeldaZa
                 try
                 {
                     SqlDataReader rdr = cmd2.ExecuteReader();
-                    DataTable dt_listado_personas = new DataTable();
+                    DataTable dt_cobros = new DataTable();
                     // The reader is opened only to test HasRows and is closed before the adapter
                     // runs the same command again. A connection can have only one open reader, so
                     // the Close must come before Fill.
@@ -493,8 +493,8 @@ namespace MapView___MeldaZa
                     {
                         rdr.Close();
                         SqlDataAdapter da = new SqlDataAdapter(cmd2);
-                        da.Fill(dt_listado_personas);
-                        dgv_cobros.ItemsSource = dt_listado_personas.DefaultView;
+                        da.Fill(dt_cobros);
+                        dgv_cobros.ItemsSource = dt_cobros.DefaultView;
 
                         // The count query has no date condition. This label therefore shows every
                         // located payment for the current collector filter, while
@@ -592,15 +592,15 @@ namespace MapView___MeldaZa
                     try
                     {
                         SqlDataReader rdr = cmd.ExecuteReader();
-                        DataTable dt_listado_personas = new DataTable();
+                        DataTable dt_facturas = new DataTable();
                         if (rdr.HasRows)
                         {
                             rdr.Close();
                             SqlDataAdapter da = new SqlDataAdapter(cmd);
 
-                            da.Fill(dt_listado_personas);
+                            da.Fill(dt_facturas);
 
-                            foreach (DataRow row in dt_listado_personas.Rows)
+                            foreach (DataRow row in dt_facturas.Rows)
                             {
                                 StackPanel stack2 = new StackPanel();
                                 stack2.Orientation = Orientation.Horizontal;
@@ -695,15 +695,15 @@ namespace MapView___MeldaZa
                     try
                     {
                         SqlDataReader rdr = cmd3.ExecuteReader();
-                        DataTable dt_listado_personas = new DataTable();
+                        DataTable dt_formaspago = new DataTable();
                         if (rdr.HasRows)
                         {
                             rdr.Close();
                             SqlDataAdapter da = new SqlDataAdapter(cmd3);
 
-                            da.Fill(dt_listado_personas);
+                            da.Fill(dt_formaspago);
 
-                            foreach (DataRow row in dt_listado_personas.Rows)
+                            foreach (DataRow row in dt_formaspago.Rows)
                             {
                                 StackPanel stack2 = new StackPanel();
                                 stack2.Orientation = Orientation.Horizontal;

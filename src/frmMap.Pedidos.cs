@@ -15,17 +15,17 @@ namespace MapView___MeldaZa
         private void CargarPedidos2()
         {
             string sqlCOUNT = "SELECT count(NUMPRESUPUESTO) FROM PRESUPUESTOVENTAS WHERE GPS_LATITUD IS NOT NULL AND GPS_LONGITUD IS NOT NULL @1 ";
-            string sqlDELTE = "SELECT P.CODCLIENTE, P.CODVENDEDOR, MAX(RTRIM(C.APELLIDO)) AS CLIENTE, MAX(RTRIM(V.DESVENDEDOR)) AS VENDEDOR, P.FECGRA as FECHA, P.GPS_LATITUD, P.GPS_LONGITUD FROM PRESUPUESTOVENTAS P JOIN CLIENTES C ON C.CODCLIENTE = P.CODCLIENTE JOIN VENDEDOR V ON V.CODVENDEDOR = P.CODVENDEDOR WHERE P.FECGRA >= @F1 AND P.FECGRA <= @F2 AND P.GPS_LATITUD IS NOT NULL AND P.GPS_LONGITUD IS NOT NULL @1 GROUP BY P.CODCLIENTE, P.CODVENDEDOR, P.FECGRA, P.GPS_LATITUD, P.GPS_LONGITUD ORDER BY P.FECGRA, P.CODCLIENTE, P.CODVENDEDOR ";
+            string sqlLISTA = "SELECT P.CODCLIENTE, P.CODVENDEDOR, MAX(RTRIM(C.APELLIDO)) AS CLIENTE, MAX(RTRIM(V.DESVENDEDOR)) AS VENDEDOR, P.FECGRA as FECHA, P.GPS_LATITUD, P.GPS_LONGITUD FROM PRESUPUESTOVENTAS P JOIN CLIENTES C ON C.CODCLIENTE = P.CODCLIENTE JOIN VENDEDOR V ON V.CODVENDEDOR = P.CODVENDEDOR WHERE P.FECGRA >= @F1 AND P.FECGRA <= @F2 AND P.GPS_LATITUD IS NOT NULL AND P.GPS_LONGITUD IS NOT NULL @1 GROUP BY P.CODCLIENTE, P.CODVENDEDOR, P.FECGRA, P.GPS_LATITUD, P.GPS_LONGITUD ORDER BY P.FECGRA, P.CODCLIENTE, P.CODVENDEDOR ";
             SqlParameter[] fechas = { new SqlParameter("@F1", (object)dt_desde_pedidos.SelectedDate?.Date ?? DBNull.Value), new SqlParameter("@F2", (object)dt_hasta_pedidos.SelectedDate?.Date.Add(new TimeSpan(23, 59, 59)) ?? DBNull.Value) };
             if (!_sw_filtro_vendedor_pedido)
             {
                 sqlCOUNT = sqlCOUNT.Replace("@1", "");
-                sqlDELTE = sqlDELTE.Replace("@1", "");
+                sqlLISTA = sqlLISTA.Replace("@1", "");
             }
             else
             {
                 sqlCOUNT = sqlCOUNT.Replace("@1", "AND CODVENDEDOR = (SELECT CODVENDEDOR FROM VENDEDOR WHERE NUMVENDEDOR = '" + txt_vendedor_pedido.Text.Trim().Replace("'", "''") + "') ");
-                sqlDELTE = sqlDELTE.Replace("@1", "AND P.CODVENDEDOR = (SELECT CODVENDEDOR FROM VENDEDOR WHERE NUMVENDEDOR = '" + txt_vendedor_pedido.Text.Trim().Replace("'", "''") + "') ");
+                sqlLISTA = sqlLISTA.Replace("@1", "AND P.CODVENDEDOR = (SELECT CODVENDEDOR FROM VENDEDOR WHERE NUMVENDEDOR = '" + txt_vendedor_pedido.Text.Trim().Replace("'", "''") + "') ");
             }
             try
             {
@@ -37,7 +37,7 @@ namespace MapView___MeldaZa
             }
             try
             {
-                dgv_pedidos.ItemsSource = MisFunciones.ExtraerTabla(sqlDELTE, fechas).DefaultView;
+                dgv_pedidos.ItemsSource = MisFunciones.ExtraerTabla(sqlLISTA, fechas).DefaultView;
             }
             catch (Exception e)
             {
@@ -51,17 +51,17 @@ namespace MapView___MeldaZa
         private void CargarVentas2()
         {
             string sqlCOUNT = "SELECT count(NUMVENTA) FROM VENTAS WHERE GPS_LATITUD IS NOT NULL AND GPS_LONGITUD IS NOT NULL @1 ";
-            string sqlDELTE = "SELECT P.CODCLIENTE, P.CODVENDEDOR, MAX(RTRIM(C.APELLIDO)) AS CLIENTE, MAX(RTRIM(V.DESVENDEDOR)) AS VENDEDOR, P.FECGRA as FECHAVENTA, P.GPS_LATITUD, P.GPS_LONGITUD FROM VENTAS P JOIN CLIENTES C ON C.CODCLIENTE = P.CODCLIENTE JOIN VENDEDOR V ON V.CODVENDEDOR = P.CODVENDEDOR WHERE P.FECGRA >= @F1 AND P.FECGRA <= @F2 AND P.GPS_LATITUD IS NOT NULL AND P.GPS_LONGITUD IS NOT NULL @1 GROUP BY P.CODCLIENTE, P.CODVENDEDOR, P.FECGRA, P.GPS_LATITUD, P.GPS_LONGITUD ORDER BY P.FECGRA, P.CODCLIENTE, P.CODVENDEDOR ";
+            string sqlLISTA = "SELECT P.CODCLIENTE, P.CODVENDEDOR, MAX(RTRIM(C.APELLIDO)) AS CLIENTE, MAX(RTRIM(V.DESVENDEDOR)) AS VENDEDOR, P.FECGRA as FECHAVENTA, P.GPS_LATITUD, P.GPS_LONGITUD FROM VENTAS P JOIN CLIENTES C ON C.CODCLIENTE = P.CODCLIENTE JOIN VENDEDOR V ON V.CODVENDEDOR = P.CODVENDEDOR WHERE P.FECGRA >= @F1 AND P.FECGRA <= @F2 AND P.GPS_LATITUD IS NOT NULL AND P.GPS_LONGITUD IS NOT NULL @1 GROUP BY P.CODCLIENTE, P.CODVENDEDOR, P.FECGRA, P.GPS_LATITUD, P.GPS_LONGITUD ORDER BY P.FECGRA, P.CODCLIENTE, P.CODVENDEDOR ";
             SqlParameter[] fechas = { new SqlParameter("@F1", (object)dt_desde.SelectedDate?.Date ?? DBNull.Value), new SqlParameter("@F2", (object)dt_hasta.SelectedDate?.Date.Add(new TimeSpan(23, 59, 59)) ?? DBNull.Value) };
             if (!_sw_filtro_vendedor_venta)
             {
                 sqlCOUNT = sqlCOUNT.Replace("@1", "");
-                sqlDELTE = sqlDELTE.Replace("@1", "");
+                sqlLISTA = sqlLISTA.Replace("@1", "");
             }
             else
             {
                 sqlCOUNT = sqlCOUNT.Replace("@1", "AND CODVENDEDOR = (SELECT CODVENDEDOR FROM VENDEDOR WHERE NUMVENDEDOR = '" + txt_vendedor_venta.Text.Trim().Replace("'", "''") + "') ");
-                sqlDELTE = sqlDELTE.Replace("@1", "AND P.CODVENDEDOR = (SELECT CODVENDEDOR FROM VENDEDOR WHERE NUMVENDEDOR = '" + txt_vendedor_venta.Text.Trim().Replace("'", "''") + "') ");
+                sqlLISTA = sqlLISTA.Replace("@1", "AND P.CODVENDEDOR = (SELECT CODVENDEDOR FROM VENDEDOR WHERE NUMVENDEDOR = '" + txt_vendedor_venta.Text.Trim().Replace("'", "''") + "') ");
             }
             try
             {
@@ -73,7 +73,7 @@ namespace MapView___MeldaZa
             }
             try
             {
-                dgv_ventas.ItemsSource = MisFunciones.ExtraerTabla(sqlDELTE, fechas).DefaultView;
+                dgv_ventas.ItemsSource = MisFunciones.ExtraerTabla(sqlLISTA, fechas).DefaultView;
             }
             catch (Exception e)
             {
@@ -136,19 +136,19 @@ namespace MapView___MeldaZa
                     _tabdetalles.SelectedItem = _tabPedido;
                     _tabPedidoC.SelectedItem = _subTabPedido;
 
-                    string _cod1 = (dgv_pedidos.Items[dgv_pedidos.SelectedIndex] as DataRowView).Row.ItemArray[0].ToString();
-                    string _cod2 = (dgv_pedidos.Items[dgv_pedidos.SelectedIndex] as DataRowView).Row.ItemArray[1].ToString();
+                    string _codcli = (dgv_pedidos.Items[dgv_pedidos.SelectedIndex] as DataRowView).Row.ItemArray[0].ToString();
+                    string _codvend = (dgv_pedidos.Items[dgv_pedidos.SelectedIndex] as DataRowView).Row.ItemArray[1].ToString();
                     string _fecha = (dgv_pedidos.Items[dgv_pedidos.SelectedIndex] as DataRowView).Row.ItemArray[4].ToString();
 
                     det_pedido_cliente.Text = (dgv_pedidos.Items[dgv_pedidos.SelectedIndex] as DataRowView).Row.ItemArray[2].ToString();
                     det_pedido_vendedor.Text = (dgv_pedidos.Items[dgv_pedidos.SelectedIndex] as DataRowView).Row.ItemArray[3].ToString();
                     det_pedido_fecha.Text = _fecha;
-                    det_pedido_total.Text = Ponerpuntos(MisFunciones.ConsultarDatoRapido("SELECT cast(isnull(TOTALEXENTA, 0) + isnull(TOTALGRAVADA, 0) + isnull(TOTALIVA, 0) - isnull(TOTALDESCUENTO, 0) as numeric) as TOTALEXENTA FROM PRESUPUESTOVENTAS WHERE CODCLIENTE = " + _cod1 + " AND CODVENDEDOR = " + _cod2 + " AND FECHAPRESUPUESTO = '" + _fecha.Substring(0, 10) + "' "));
+                    det_pedido_total.Text = Ponerpuntos(MisFunciones.ConsultarDatoRapido("SELECT cast(isnull(TOTALEXENTA, 0) + isnull(TOTALGRAVADA, 0) + isnull(TOTALIVA, 0) - isnull(TOTALDESCUENTO, 0) as numeric) as TOTALEXENTA FROM PRESUPUESTOVENTAS WHERE CODCLIENTE = " + _codcli + " AND CODVENDEDOR = " + _codvend + " AND FECHAPRESUPUESTO = '" + _fecha.Substring(0, 10) + "' "));
 
-                    string sqlDelte = "select right(rtrim(PR.CODIGOBARRA), 5) as CODIGOBARRA, PR.DESPRODUCTO, cast(Pd.PRECIOVENTABRUTO/*NETO*/ as numeric) as PRECIO, cast(Pd.CANTIDAD as numeric) as CANTIDAD, cast((Pd.PRECIOVENTABRUTO/*NETO*/ * Pd.CANTIDAD) as numeric)as SUBTOTAL from PRESUPUESTOVENTAS p join PRESUPUESTOVENTASDETALLE pd on pd.CODPRESUPUESTO = p.CODPRESUPUESTO join PRODUCTOS pr on pr.CODPRODUCTO = pd.CODPRODUCTO WHERE CODCLIENTE = " + _cod1 + " AND CODVENDEDOR = " + _cod2 + " AND FECHAPRESUPUESTO = '" + _fecha.Substring(0, 10) + "' ";
+                    string sqlDetalle = "select right(rtrim(PR.CODIGOBARRA), 5) as CODIGOBARRA, PR.DESPRODUCTO, cast(Pd.PRECIOVENTABRUTO/*NETO*/ as numeric) as PRECIO, cast(Pd.CANTIDAD as numeric) as CANTIDAD, cast((Pd.PRECIOVENTABRUTO/*NETO*/ * Pd.CANTIDAD) as numeric)as SUBTOTAL from PRESUPUESTOVENTAS p join PRESUPUESTOVENTASDETALLE pd on pd.CODPRESUPUESTO = p.CODPRESUPUESTO join PRODUCTOS pr on pr.CODPRODUCTO = pd.CODPRODUCTO WHERE CODCLIENTE = " + _codcli + " AND CODVENDEDOR = " + _codvend + " AND FECHAPRESUPUESTO = '" + _fecha.Substring(0, 10) + "' ";
                     try
                     {
-                        dgv_detalle_pedido.ItemsSource = MisFunciones.ExtraerTabla(sqlDelte).DefaultView;
+                        dgv_detalle_pedido.ItemsSource = MisFunciones.ExtraerTabla(sqlDetalle).DefaultView;
                     }
                     catch (Exception err)
                     {
@@ -306,27 +306,27 @@ namespace MapView___MeldaZa
                 cmd_count.CommandType = CommandType.Text;
                 cmd_count.Connection = con;
 
-                SqlCommand cmd_delete = new SqlCommand();
-                cmd_delete.CommandType = CommandType.Text;
-                cmd_delete.Connection = con;
+                SqlCommand cmd_lista = new SqlCommand();
+                cmd_lista.CommandType = CommandType.Text;
+                cmd_lista.Connection = con;
 
                 if (!_sw_filtro_vendedor_notificacion_pedido)
                 {
                     cmd_count.CommandText = "SELECT count(codnotificacion) FROM notificacionpresupuestoventa WHERE GPS_LATITUD IS NOT NULL AND GPS_LONGITUD IS NOT NULL ";
-                    cmd_delete.CommandText = "SELECT N.codnotificacion as CODNOTIFICACION, V.numvendedor as CODVENDEDOR, CL.numcliente as CODCLIENTE, T.numtiponotificacion CODTIPONOTIFICACION, n.gps_latitud as GPS_LATITUD, n.gps_longitud as GPS_LONGITUD, n.fecgra as FECGRA FROM notificacionpresupuestoventa N JOIN tiponotificacion T ON N.codtiponotificacion = T.codtiponotificacion JOIN vendedor V ON N.codvendedor = V.codvendedor JOIN clientes CL ON N.codcliente = CL.codcliente " +
+                    cmd_lista.CommandText = "SELECT N.codnotificacion as CODNOTIFICACION, V.numvendedor as CODVENDEDOR, CL.numcliente as CODCLIENTE, T.numtiponotificacion CODTIPONOTIFICACION, n.gps_latitud as GPS_LATITUD, n.gps_longitud as GPS_LONGITUD, n.fecgra as FECGRA FROM notificacionpresupuestoventa N JOIN tiponotificacion T ON N.codtiponotificacion = T.codtiponotificacion JOIN vendedor V ON N.codvendedor = V.codvendedor JOIN clientes CL ON N.codcliente = CL.codcliente " +
                                                 " WHERE n.FECGRA >= @1 AND n.FECGRA <= @2";
                 }
                 else
                 {
                     cmd_count.CommandText = "SELECT count(N.codnotificacion) FROM notificacionpresupuestoventa N JOIN vendedor V ON N.codvendedor = V.codvendedor where V.numvendedor = @VENDEDOR and N.GPS_LATITUD IS NOT NULL AND N.GPS_LONGITUD IS NOT NULL ";
-                    cmd_delete.CommandText = "SELECT N.codnotificacion as CODNOTIFICACION, V.numvendedor as CODVENDEDOR, CL.numcliente as CODCLIENTE, T.numtiponotificacion CODTIPONOTIFICACION, n.gps_latitud as GPS_LATITUD, n.gps_longitud as GPS_LONGITUD, n.fecgra as FECGRA FROM notificacionpresupuestoventa N JOIN tiponotificacion T ON N.codtiponotificacion = T.codtiponotificacion JOIN vendedor V ON N.codvendedor = V.codvendedor JOIN clientes CL ON N.codcliente = CL.codcliente" +
+                    cmd_lista.CommandText = "SELECT N.codnotificacion as CODNOTIFICACION, V.numvendedor as CODVENDEDOR, CL.numcliente as CODCLIENTE, T.numtiponotificacion CODTIPONOTIFICACION, n.gps_latitud as GPS_LATITUD, n.gps_longitud as GPS_LONGITUD, n.fecgra as FECGRA FROM notificacionpresupuestoventa N JOIN tiponotificacion T ON N.codtiponotificacion = T.codtiponotificacion JOIN vendedor V ON N.codvendedor = V.codvendedor JOIN clientes CL ON N.codcliente = CL.codcliente" +
                                                 " where V.numvendedor = @VENDEDOR and n.FECGRA >= @1 AND n.FECGRA <= @2";
                     cmd_count.Parameters.AddWithValue("@VENDEDOR", txt_vendedor_notificacion_pedido.Text.Trim());
-                    cmd_delete.Parameters.AddWithValue("@VENDEDOR", txt_vendedor_notificacion_pedido.Text.Trim());
+                    cmd_lista.Parameters.AddWithValue("@VENDEDOR", txt_vendedor_notificacion_pedido.Text.Trim());
                 }
 
-                cmd_delete.Parameters.AddWithValue("@1", (object)dt_desdeNOTIP.SelectedDate?.Date ?? DBNull.Value);
-                cmd_delete.Parameters.AddWithValue("@2", (object)dt_hastaNOTIP.SelectedDate?.Date.Add(new TimeSpan(23, 59, 59)) ?? DBNull.Value);
+                cmd_lista.Parameters.AddWithValue("@1", (object)dt_desdeNOTIP.SelectedDate?.Date ?? DBNull.Value);
+                cmd_lista.Parameters.AddWithValue("@2", (object)dt_hastaNOTIP.SelectedDate?.Date.Add(new TimeSpan(23, 59, 59)) ?? DBNull.Value);
 
                 if (con.State == ConnectionState.Closed)
                 {
@@ -335,13 +335,13 @@ namespace MapView___MeldaZa
 
                 try
                 {
-                    SqlDataReader r = cmd_delete.ExecuteReader();
+                    SqlDataReader r = cmd_lista.ExecuteReader();
 
                     DataTable t = new DataTable();
                     if (r.HasRows)
                     {
                         r.Close();
-                        SqlDataAdapter a = new SqlDataAdapter(cmd_delete);
+                        SqlDataAdapter a = new SqlDataAdapter(cmd_lista);
                         a.Fill(t);
                         dgv_notificaciones_pedidos.ItemsSource = t.DefaultView;
                         lbl_cant_mar_3P.Content = cmd_count.ExecuteScalar();

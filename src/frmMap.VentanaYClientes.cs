@@ -192,7 +192,7 @@ namespace MapView___MeldaZa
             }
         }
 
-        private void AplicarEfecto1(Window win)
+        private void AplicarEfecto(Window win)
         {
             BlurEffect Efecto = new BlurEffect();
             Efecto.Radius = 5;
@@ -210,7 +210,7 @@ namespace MapView___MeldaZa
             frm.Owner = this;
             // The blur is set before the modal dialog opens; Window_Activated removes it once this
             // window gets focus back.
-            AplicarEfecto1(this);
+            AplicarEfecto(this);
             frm.ShowDialog();
         }
 

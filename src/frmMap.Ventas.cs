@@ -357,12 +357,12 @@ namespace MapView___MeldaZa
                     con.Close();
 
                     string h_venta = (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[1].ToString().Trim();
-                    object col5 = (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[4];
-                    object col6 = (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[5];
+                    object cliente = (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[4];
+                    object fecha = (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[5];
 
-                    lbl_clientecobro.Text = col5.ToString();
+                    lbl_clientecobro.Text = cliente.ToString();
                     lbl_nrocobro.Text = h_venta.ToString();
-                    lbl_fechacobro.Text = col6.ToString();
+                    lbl_fechacobro.Text = fecha.ToString();
 
                     // A blank total would make Convert.ToInt32 throw, so it is treated as zero.
                     if (lbl_total_formapago_cobro.Text == ""){ lbl_total_formapago_cobro.Text = "0"; }

@@ -124,8 +124,8 @@ namespace MapView___MeldaZa {
             XmlNodeList usuarios = ((XmlElement)temp[0]).GetElementsByTagName("Usuario");
             XmlNodeList connects = ((XmlElement)temp[0]).GetElementsByTagName("Conect");
             XmlNodeList xmlNodeList = ((XmlElement)temp[0]).GetElementsByTagName("add");
-            foreach (XmlElement cursoElement in xmlNodeList) {
-                string valor = cursoElement.GetAttribute("value");
+            foreach (XmlElement addElement in xmlNodeList) {
+                string valor = addElement.GetAttribute("value");
                 if (valor == "") {
                     MessageBox.Show("Error en la lectura del 'Total.xml'.." + Environment.NewLine + "Póngase en contacto con la empresa.", "Ejemplo Sistemas", MessageBoxButton.OK);
                     continue;

@@ -326,16 +326,16 @@ namespace MapView___MeldaZa
                     if ((bool)chkMostrarTexto.IsChecked)
                     {
                         MapLayer layer2 = new MapLayer();
-                        var texTBlock = new TextBlock();
-                        texTBlock.Text = _tooltip;
-                        texTBlock.IsEnabled = false;
-                        texTBlock.FontWeight = FontWeights.Bold;
+                        var textBlock = new TextBlock();
+                        textBlock.Text = _tooltip;
+                        textBlock.IsEnabled = false;
+                        textBlock.FontWeight = FontWeights.Bold;
                         Location newLocation2 = new Location();
                         // Moves the label 0.00001 degrees north of the icon so the text does not
                         // sit exactly on the marker's centre.
                         newLocation2.Latitude = location.Latitude + 0.00001;
                         newLocation2.Longitude = location.Longitude;
-                        layer2.AddChild(texTBlock, newLocation2, PositionOrigin.Center);
+                        layer2.AddChild(textBlock, newLocation2, PositionOrigin.Center);
                         myMap.Children.Add(layer2);
                     }
                     break;
@@ -345,14 +345,14 @@ namespace MapView___MeldaZa
                     if ((bool)chkMostrarTexto.IsChecked)
                     {
                         MapLayer layer2 = new MapLayer();
-                        var texTBlock = new TextBlock();
-                        texTBlock.Text = _tooltip;
-                        texTBlock.IsEnabled = false;
-                        texTBlock.FontWeight = FontWeights.Bold;
+                        var textBlock = new TextBlock();
+                        textBlock.Text = _tooltip;
+                        textBlock.IsEnabled = false;
+                        textBlock.FontWeight = FontWeights.Bold;
                         Location newLocation2 = new Location();
                         newLocation2.Latitude = location.Latitude + 0.00001;
                         newLocation2.Longitude = location.Longitude;
-                        layer2.AddChild(texTBlock, newLocation2, PositionOrigin.Center);
+                        layer2.AddChild(textBlock, newLocation2, PositionOrigin.Center);
                         myMap.Children.Add(layer2);
                     }
                     break;
@@ -362,7 +362,7 @@ namespace MapView___MeldaZa
                     if ((bool)chkMostrarTexto.IsChecked)
                     {
                         MapLayer layer2 = new MapLayer();
-                        var texTBlock = new TextBlock();
+                        var textBlock = new TextBlock();
                         //para imprimir lo que hay después del "|"
                         string txt = _tooltip;
                         // Keeps the text after the last "|" and drops the character that follows
@@ -375,13 +375,13 @@ namespace MapView___MeldaZa
                                 txt = txt.Substring(x + 2);
                             }
                         }
-                        texTBlock.Text = txt;
-                        texTBlock.IsEnabled = false;
-                        texTBlock.FontWeight = FontWeights.Bold;
+                        textBlock.Text = txt;
+                        textBlock.IsEnabled = false;
+                        textBlock.FontWeight = FontWeights.Bold;
                         Location newLocation2 = new Location();
                         newLocation2.Latitude = location.Latitude + 0.00001;
                         newLocation2.Longitude = location.Longitude;
-                        layer2.AddChild(texTBlock, newLocation2, PositionOrigin.Center);
+                        layer2.AddChild(textBlock, newLocation2, PositionOrigin.Center);
                         myMap.Children.Add(layer2);
                     }
                     break;
@@ -391,14 +391,14 @@ namespace MapView___MeldaZa
                     if ((bool)chkMostrarTexto.IsChecked)
                     {
                         MapLayer layer2 = new MapLayer();
-                        var texTBlock = new TextBlock();
-                        texTBlock.Text = _tooltip;
-                        texTBlock.IsEnabled = false;
-                        texTBlock.FontWeight = FontWeights.Bold;
+                        var textBlock = new TextBlock();
+                        textBlock.Text = _tooltip;
+                        textBlock.IsEnabled = false;
+                        textBlock.FontWeight = FontWeights.Bold;
                         Location newLocation2 = new Location();
                         newLocation2.Latitude = location.Latitude + 0.00001;
                         newLocation2.Longitude = location.Longitude;
-                        layer2.AddChild(texTBlock, newLocation2, PositionOrigin.Center);
+                        layer2.AddChild(textBlock, newLocation2, PositionOrigin.Center);
                         myMap.Children.Add(layer2);
                     }
                     break;
