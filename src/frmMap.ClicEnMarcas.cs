@@ -154,7 +154,7 @@ namespace MapView___MeldaZa
                         // BUSCAMOS LA TABLA actual
                         string res = (dgv_notificaciones_pedidos.Items[h] as DataRowView).Row.ItemArray[0].ToString().Trim();
                         // SI ES IGUAL A LA QUE BUSCAMOS -->
-                        if (res.ToString().Trim() == cod)
+                        if (res == cod)
                         {
 
                             // There is no break in this loop, so every matching row redraws the
@@ -226,7 +226,7 @@ namespace MapView___MeldaZa
                         // BUSCAMOS LA TABLA actual
                         string cod = (dgv_ventas.Items[i] as DataRowView).Row.ItemArray[1].ToString().Trim();
                         // SI ES IGUAL A LA QUE BUSCAMOS -->
-                        if (cod.ToString().Trim() == c.ToolTip.ToString())
+                        if (cod == c.ToolTip.ToString())
                         {
                             idv = (dgv_ventas.Items[i] as DataRowView).Row.ItemArray[0].ToString();
                             var lat = (dgv_ventas.Items[i] as DataRowView).Row.ItemArray[6];
@@ -283,7 +283,7 @@ namespace MapView___MeldaZa
                         // BUSCAMOS LA TABLA actual
                         string res = (dgv_notificaciones.Items[i] as DataRowView).Row.ItemArray[0].ToString().Trim();
                         // SI ES IGUAL A LA QUE BUSCAMOS -->
-                        if (res.ToString().Trim() == c.ToolTip.ToString())
+                        if (res == c.ToolTip.ToString())
                         {
                             // Deben tener coordenadas obligatoriamente :
                             var lat = (dgv_notificaciones.Items[i] as DataRowView).Row.ItemArray[4];
@@ -347,14 +347,14 @@ namespace MapView___MeldaZa
                         // BUSCAMOS LA TABLA actual
                         string numfac = (dgv_cobros.Items[i] as DataRowView).Row.ItemArray[6].ToString().Trim();
                         // SI ES IGUAL A LA QUE BUSCAMOS -->
-                        if (numfac.ToString().Trim() == c.ToolTip.ToString())
+                        if (numfac == c.ToolTip.ToString())
                         {
                             cods = (dgv_cobros.Items[i] as DataRowView).Row.ItemArray[0].ToString();
                             var cliente = (dgv_cobros.Items[i] as DataRowView).Row.ItemArray[3];
                             var fecha = (dgv_cobros.Items[i] as DataRowView).Row.ItemArray[4];
                             // Column 3 goes to the client label and column 4 to the date label.
                             lbl_clientecobro.Text = cliente.ToString();
-                            lbl_nrocobro.Text = numfac.ToString();
+                            lbl_nrocobro.Text = numfac;
                             lbl_fechacobro.Text = fecha.ToString();
                             lbl_clientecobro.Text = cliente.ToString();
 
@@ -586,7 +586,7 @@ namespace MapView___MeldaZa
                         // BUSCAMOS LA TABLA actual
                         string res = (dgv_notificacionesC.Items[i] as DataRowView).Row.ItemArray[0].ToString().Trim();
                         // SI ES IGUAL A LA QUE BUSCAMOS -->
-                        if (res.ToString().Trim() == c.ToolTip.ToString())
+                        if (res == c.ToolTip.ToString())
                         {
                             // Deben tener coordenadas obligatoriamente :
                             var lat = (dgv_notificacionesC.Items[i] as DataRowView).Row.ItemArray[4];

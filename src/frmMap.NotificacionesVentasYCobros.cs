@@ -768,7 +768,7 @@ namespace MapView___MeldaZa
                     object fecha = (dgv_cobros.Items[dgv_cobros.SelectedIndex] as DataRowView).Row.ItemArray[4];
 
                     lbl_clientecobro.Text = cliente.ToString();
-                    lbl_nrocobro.Text = numcobro.ToString();
+                    lbl_nrocobro.Text = numcobro;
                     lbl_fechacobro.Text = fecha.ToString();
 
                     // Empty totals become "0" so that the Convert.ToInt32 calls below receive a

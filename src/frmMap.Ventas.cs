@@ -361,7 +361,7 @@ namespace MapView___MeldaZa
                     object fecha = (dgv_ventas.Items[dgv_ventas.SelectedIndex] as DataRowView).Row.ItemArray[5];
 
                     lbl_clientecobro.Text = cliente.ToString();
-                    lbl_nrocobro.Text = h_venta.ToString();
+                    lbl_nrocobro.Text = h_venta;
                     lbl_fechacobro.Text = fecha.ToString();
 
                     // A blank total would make Convert.ToInt32 throw, so it is treated as zero.

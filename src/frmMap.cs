@@ -121,8 +121,6 @@ namespace MapView___MeldaZa {
             // If the file has no "configuration" element, indexing the first match throws before
             // any connection is made.
             XmlNodeList temp = xmlDoc.GetElementsByTagName("configuration");
-            XmlNodeList usuarios = ((XmlElement)temp[0]).GetElementsByTagName("Usuario");
-            XmlNodeList connects = ((XmlElement)temp[0]).GetElementsByTagName("Conect");
             XmlNodeList xmlNodeList = ((XmlElement)temp[0]).GetElementsByTagName("add");
             foreach (XmlElement addElement in xmlNodeList) {
                 string valor = addElement.GetAttribute("value");
@@ -293,8 +291,7 @@ namespace MapView___MeldaZa {
 
                         pinpoint1.Stretch = System.Windows.Media.Stretch.None;
 
-                        PositionOrigin pori1 = PositionOrigin.Center;
-                        myMapLayer1.AddChild(pinpoint1, location1, pori1);
+                        myMapLayer1.AddChild(pinpoint1, location1, PositionOrigin.Center);
                         myMapLayer1.ToolTip = "Ubicacion original de: " + con_num.ToString().Trim();
                         myMap.Children.Add(myMapLayer1);
                         break;
@@ -375,8 +372,7 @@ namespace MapView___MeldaZa {
 
                             pinpoint1.Stretch = System.Windows.Media.Stretch.None;
 
-                            PositionOrigin pori1 = PositionOrigin.Center;
-                            myMapLayer1.AddChild(pinpoint1, location1, pori1);
+                            myMapLayer1.AddChild(pinpoint1, location1, PositionOrigin.Center);
                             myMapLayer1.ToolTip = "Ubicacion original de: " + con_num.ToString().Trim();
                             myMap.Children.Add(myMapLayer1);
                         }

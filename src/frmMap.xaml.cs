@@ -172,10 +172,10 @@ namespace MapView___MeldaZa
 
                             object tipo_cliente = (dgv_clientes.Items[i] as DataRowView).Row.ItemArray[9];
                             if (tipo_cliente.ToString() == "COMERCIANTE")
-                            { Formatear_Marca_para_el_mapa("CLIENTE", nom_comp.ToString(), location); }
+                            { Formatear_Marca_para_el_mapa("CLIENTE", nom_comp, location); }
                             else
                             {
-                                Formatear_Marca_para_el_mapa("CLIENTE_VILLA", nom_comp.ToString(), location);
+                                Formatear_Marca_para_el_mapa("CLIENTE_VILLA", nom_comp, location);
                             }
                         }
                     }
@@ -200,7 +200,7 @@ namespace MapView___MeldaZa
                             location.Longitude = Convert.ToDouble(longitud);
                             // The grid row index is passed as the tag so the click handler can
                             // find the row again.
-                            Formatear_Marca_para_el_mapa("PEDIDO", nom_comp.ToString(), location, i);
+                            Formatear_Marca_para_el_mapa("PEDIDO", nom_comp, location, i);
                         }
                     }
                     if ((bool)chkTrazarPedidos.IsChecked)
@@ -222,7 +222,7 @@ namespace MapView___MeldaZa
                             Location location = new Location();
                             location.Latitude = Convert.ToDouble(latitud); 
                             location.Longitude = Convert.ToDouble(longitud);
-                            Formatear_Marca_para_el_mapa("NOTIF_PEDIDO", nom_comp.ToString(), location);
+                            Formatear_Marca_para_el_mapa("NOTIF_PEDIDO", nom_comp, location);
                         }
                     }
                 }
@@ -240,7 +240,7 @@ namespace MapView___MeldaZa
                             Location location = new Location();
                             location.Latitude = Convert.ToDouble(latitud);
                             location.Longitude = Convert.ToDouble(longitud);
-                            Formatear_Marca_para_el_mapa("VENTA", nom_comp.ToString(), location, i);
+                            Formatear_Marca_para_el_mapa("VENTA", nom_comp, location, i);
                         }
                     }
                     if ((bool)chkTrazarVentas.IsChecked)
@@ -260,7 +260,7 @@ namespace MapView___MeldaZa
                             Location location = new Location();
                             location.Latitude = Convert.ToDouble(latitud);
                             location.Longitude = Convert.ToDouble(longitud);
-                            Formatear_Marca_para_el_mapa("NOTIF_VENTA", nom_comp.ToString(), location);
+                            Formatear_Marca_para_el_mapa("NOTIF_VENTA", nom_comp, location);
                         }
                     }
                 }
@@ -278,7 +278,7 @@ namespace MapView___MeldaZa
                             Location location = new Location();
                             location.Latitude = Convert.ToDouble(latitud);
                             location.Longitude = Convert.ToDouble(longitud);
-                            Formatear_Marca_para_el_mapa("COBRO", nom_comp.ToString(), location);
+                            Formatear_Marca_para_el_mapa("COBRO", nom_comp, location);
                         }
                     }
                 }
@@ -296,7 +296,7 @@ namespace MapView___MeldaZa
                             Location location = new Location();
                             location.Latitude = Convert.ToDouble(latitud);
                             location.Longitude = Convert.ToDouble(longitud);
-                            Formatear_Marca_para_el_mapa("NOTIF_COBRO", nom_comp.ToString(), location);
+                            Formatear_Marca_para_el_mapa("NOTIF_COBRO", nom_comp, location);
                         }
                     }
                 }
@@ -459,9 +459,8 @@ namespace MapView___MeldaZa
             imagen.Height = 150;
             imagen.Source = bitMapImage;
             imagen.Stretch = System.Windows.Media.Stretch.None;
-            PositionOrigin p = PositionOrigin.Center;
-            mapLayer.AddChild(imagen, location, p);
-            mapLayer.ToolTip = _tooltip.ToString().Trim();
+            mapLayer.AddChild(imagen, location, PositionOrigin.Center);
+            mapLayer.ToolTip = _tooltip.Trim();
             // The click handlers use the tag to find the grid row. Types called without _tag get
             // 0.
             mapLayer.Tag = _tag;
