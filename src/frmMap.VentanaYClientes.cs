@@ -889,6 +889,5 @@ namespace MapView___MeldaZa
         {
             CargarPedidos2();
         }
-        // END CargarPedidos
     }
 }
