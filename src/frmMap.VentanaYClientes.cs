@@ -383,7 +383,10 @@ namespace MapView___MeldaZa
 
         private void CheckBox_SIONO(object sender, RoutedEventArgs e)
         {
-            DibujarMarcasEnElMapa();
+            // The layer boxes fire while InitializeComponent sets IsChecked, before the grids
+            // exist; the constructor draws every layer once the lists are loaded.
+            if (IsInitialized)
+            { DibujarMarcasEnElMapa(); }
         }
 
         private void btn_texto_cancelar_Click(object sender, RoutedEventArgs e)
